@@ -1,0 +1,12 @@
+namespace TagPlugins.LocalTagRepository
+{
+    using System.Windows.Controls;
+
+    public partial class LocalTagRepositoryTagSettingsView : UserControl
+    {
+        public LocalTagRepositoryTagSettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

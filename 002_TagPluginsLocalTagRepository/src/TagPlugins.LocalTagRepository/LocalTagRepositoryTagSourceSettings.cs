@@ -1,0 +1,9 @@
+namespace TagPlugins.LocalTagRepository
+{
+    using Oblatix.CyveTor.Common.TagSources;
+
+    public class LocalTagRepositoryTagSourceSettings : ITagSourceSettings
+    {
+        public string UserTagCombinations { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Common.Servers.ServerTags
+{
+    using Oblatix.CyveTor.Common.TagSources;
+
+    public class ServerTagSourceSettings : ITagSourceSettings
+    {
+        public int ServerId { get; set; }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Oblatix.CyveTor.Client.Plugins;
+using Oblatix.CyveTor.Common.Servers;
+using Oblatix.CyveTor.Common.Servers.Repositories;
+using Oblatix.CyveTor.Plugins;
+using Oblatix.CyveTor.Plugins.Activities;
+using Oblatix.CyveTor.Plugins.Groups;
+using Oblatix.CyveTor.Plugins.Timelines;
+using Oblatix.CyveTor.Shared.Helpers;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarActivityFetcher : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly IPasswordEncryptor _iPasswordEncryptor;
+
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor iPasswordEncryptor)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _iPasswordEncryptor = iPasswordEncryptor;
+        }
+
+        public IEnumerable<Activity> Enumerate(Timeline[] timelines, int startDate, int endDate, string query, bool matchAdditionalData)
+        {
+            foreach (var timeline in timelines)
+            {
+                var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+
+                var exchangeCalendar = exchangeCalendarTimeline.ExchangeCalendar;
+                var acitivities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ToDateTime(startDate), ToDateTime(endDate), _iPasswordEncryptor.Decrypt);
+                foreach (var activity in acitivities)
+                {
+                    yield return activity;
+                }
+            }
+        }
+
+        private static DateTime ToDateTime(int date)
+        {
+            return new DateTime(date / 10000, date / 100 % 100, date % 100);
+        }
+    }
+}

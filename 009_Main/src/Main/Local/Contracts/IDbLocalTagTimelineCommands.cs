@@ -1,0 +1,11 @@
+using System.Data;
+
+namespace Oblatix.CyveTor.Common.TagSources.LocalTagTimeline
+{
+    public interface IDbLocalTagTimelineCommands
+    {
+        IDbCommand CreateGetCurrentTimestamp(int timelineId);
+
+        IDbCommand CreateGetDistinctTagsWithNotes(int timelineId);
+    }
+}
