@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Oblatix.CyveTor.Client.ActivityTimelines;
+using Oblatix.CyveTor.Client.Main.Plugins;
+using Oblatix.CyveTor.Client.Plugins;
+using Oblatix.CyveTor.Client.Plugins.AutoTagType.AutoTagsEditorShell;
+using Oblatix.CyveTor.Client.Plugins.AutoTagType.Dto;
+using Oblatix.CyveTor.Common;
+using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
+using Oblatix.CyveTor.Common.ObjectBuilding;
+using Oblatix.CyveTor.Common.ServiceProviders.Manager;
+using Oblatix.CyveTor.Plugins;
+using Oblatix.CyveTor.Plugins.Documents;
+using Oblatix.CyveTor.Plugins.Groups;
+using Oblatix.CyveTor.Plugins.Timelines;
+
+namespace CyveTor.ExampleHost
+{
+    /// <summary>The host's part: the stand-in services over a data folder, the plug-ins built into them, and the commands.</summary>
+    public class PluginHost : IDisposable
+    {
+        private const string HostAssemblyName = "Oblatix.CyveTor.Client";
+
+        public readonly ServiceContainer Services = new ServiceContainer();
+        public readonly TimelineTypeRegistry TimelineTypes = new TimelineTypeRegistry();
+        public readonly SourceTypeRegistry SourceTypes = new SourceTypeRegistry();
+        public readonly DayViewRegistry DayView = new DayViewRegistry();
+        public readonly ContentTypeRegistry<AutoTag, AutoTagViewItem> AutoTagContentType = new ContentTypeRegistry<AutoTag, AutoTagViewItem>();
+        public readonly TimelineCache TimelineCache = new TimelineCache();
+        public readonly List<object> Plugins = new List<object>();
+        private readonly string _dataFolder;
+
+        public PluginHost(string dataFolder)
+        {
+            _dataFolder = Path.GetFullPath(dataFolder);
+            Directory.CreateDirectory(_dataFolder);
+
+            Services.RegisterInstance<ITranslator>(new KeyTranslator());
+            Services.RegisterInstance(new ApplicationSettings(Path.Combine(_dataFolder, "Settings")));
+            Services.RegisterInstance<ITimelineTypeRegistry>(TimelineTypes);
+            Services.RegisterInstance<ISourceTypeRegistry>(SourceTypes);
+            Services.RegisterInstance<IDayCommandRegistry>(DayView);
+            Services.RegisterInstance<IDayToolbarRegistry>(DayView);
+            Services.RegisterInstance<IContentTypeRegistry<AutoTag, AutoTagViewItem>>(AutoTagContentType);
+            Services.RegisterInstance(TimelineCache);
+            Services.RegisterInstance<ITimelineRepository>(new TimelineRepository(TimelineCache));
+            Services.RegisterInstance<IGroupRepository>(new GroupRepository());
+
+            foreach (var assembly in FindPluginAssemblies(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                var name = assembly.GetName().Name;
+                var context = new PluginContext(name, Path.Combine(_dataFolder, "Plugins", name), Path.GetDirectoryName(assembly.Location));
+                foreach (var type in assembly.GetTypes().Where(t => t.IsDefined(typeof(PluginAttribute), false)).OrderBy(t => t.FullName))
+                {
+                    Plugins.Add(Services.Build(type, context));
+                }
+            }
+        }
+
+        /// <summary>The assemblies in the folder that are built against the client.</summary>
+        private static IEnumerable<Assembly> FindPluginAssemblies(string folder)
+        {
+            foreach (var file in Directory.GetFiles(folder, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                AssemblyName assemblyName;
+                try
+                {
+                    assemblyName = AssemblyName.GetAssemblyName(file);
+                }
+                catch (BadImageFormatException)
+                {
+                    continue;
+                }
+                var assembly = Assembly.Load(assemblyName);
+                if (assembly.GetReferencedAssemblies().Any(r => r.Name == HostAssemblyName))
+                {
+                    yield return assembly;
+                }
+            }
+        }
+
+        /// <summary>Runs one command line and returns what it prints.</summary>
+        public string Execute(string commandLine)
+        {
+            var words = CommandLine.Split(commandLine);
+            if (words.Count == 0)
+            {
+                return "";
+            }
+            var output = new StringBuilder();
+            try
+            {
+                switch (words[0])
+                {
+                    case "plugins":
+                        ListPlugins(output);
+                        break;
+                    case "title":
+                        FindDocument(words, output);
+                        break;
+                    default:
+                        output.AppendLine("Unknown command: " + words[0]);
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                output.AppendLine("Error: " + e.Message);
+            }
+            return output.ToString();
+        }
+
+        private void ListPlugins(StringBuilder output)
+        {
+            foreach (var plugin in Plugins)
+            {
+                output.AppendLine("Plugin " + plugin.GetType().FullName);
+            }
+            foreach (var timelineType in TimelineTypes.TimelineTypes)
+            {
+                output.AppendLine(string.Format("Timeline type {0} \"{1}\" from {2}{3}{4}{5}", timelineType.TypeName,
+                    timelineType.GetDefaultDisplayName(), timelineType.Spec,
+                    timelineType.IsDragDropSource ? ", drag-drop source" : "",
+                    timelineType.ActivityCanHaveMultipleGroups ? ", multiple groups" : "",
+                    timelineType.IsEditable ? ", editable" : ""));
+            }
+            foreach (var factories in TimelineTypes.EntityFactories.GroupBy(f => f.Key))
+            {
+                output.AppendLine(string.Format("Entity factories {0}: {1}", factories.Key,
+                    string.Join(", ", factories.Select(f => f.Value().GetType().Name))));
+            }
+            foreach (var sourceType in SourceTypes.SourceTypes.Values)
+            {
+                output.AppendLine(string.Format("Source type {0} \"{1}\" order {2}{3}{4}", sourceType.Name, sourceType.GetDisplayName(), sourceType.Order,
+                    sourceType.Icon32Path == null ? "" : ", icon " + sourceType.Icon32Path,
+                    sourceType.GetDescription == null ? "" : ", description \"" + sourceType.GetDescription() + "\""));
+            }
+            ListByName(output, "Day-view loader", SourceTypes.DayViewLoaders);
+            ListByName(output, "Day-view updater", SourceTypes.DayViewUpdaters);
+            ListByName(output, "Activity fetcher", SourceTypes.ActivityFetchers);
+            foreach (var command in DayView.Commands)
+            {
+                output.AppendLine(string.Format("Day command {0} at {1} order {2}", command.Item1.Name, command.Item2,
+                    command.Item3.HasValue ? command.Item3.ToString() : "none"));
+            }
+            foreach (var item in DayView.ToolbarItems)
+            {
+                output.AppendLine(item.Item2 == null
+                    ? string.Format("Toolbar group {0} order {1}", item.Item1.Name, item.Item3)
+                    : string.Format("Toolbar command {0} in {1} order {2}", item.Item1.Name, item.Item2, item.Item3));
+            }
+            foreach (var typeName in AutoTagContentType.TypeNames)
+            {
+                output.AppendLine("Content type " + typeName);
+            }
+            foreach (var text in AutoTagContentType.TextProviders)
+            {
+                output.AppendLine(string.Format("Content text {0} \"{1}\"", text.Key, text.Value()));
+            }
+            foreach (var editor in AutoTagContentType.Editors)
+            {
+                output.AppendLine(string.Format("Content editor \"{0}\" makes {1}", editor.Key, editor.Value().GetType().Name));
+            }
+            foreach (var timelineType in AutoTagContentType.TimelineTypes)
+            {
+                var timeline = timelineType.CreateTimeline();
+                output.AppendLine(string.Format("Content timeline type \"{0}\" makes {1} {2} \"{3}\"", timelineType.GetDescription(),
+                    timeline.GetType().Name, timeline.TypeName, timeline.DisplayName));
+            }
+            foreach (var retreiver in GetDocumentRetreivers())
+            {
+                output.AppendLine("Document retriever " + retreiver.GetType().Name);
+            }
+        }
+
+        private static void ListByName<T>(StringBuilder output, string what, Dictionary<string, T> registered)
+        {
+            foreach (var item in registered)
+            {
+                output.AppendLine(string.Format("{0} {1}: {2}", what, item.Key, item.Value.GetType().Name));
+            }
+        }
+
+        private IEnumerable<IDocumentRetreiver> GetDocumentRetreivers()
+        {
+            return Services.GetAll<IDocumentRetreiver>().OrderBy(r =>
+            {
+                var attribute = (DocumentRetreiverAttribute)Attribute.GetCustomAttribute(r.GetType(), typeof(DocumentRetreiverAttribute));
+                return attribute == null ? 0 : attribute.CallOrder;
+            });
+        }
+
+        private void FindDocument(IList<string> words, StringBuilder output)
+        {
+            if (words.Count != 3)
+            {
+                output.AppendLine("Usage: title PROCESS \"WINDOW TITLE\"");
+                return;
+            }
+            var application = new ApplicationInfo(words[1], words[2]);
+            var document = GetDocumentRetreivers().Select(r => r.GetDocument(application)).FirstOrDefault(d => d != null);
+            if (document == null)
+            {
+                output.AppendLine("No document found");
+                return;
+            }
+            output.AppendLine("Document: " + document.DocumentName);
+            output.AppendLine("Group: " + document.DocumentGroupName);
+            output.AppendLine("Display name: " + document.DocumentDisplayName);
+        }
+
+        public void Dispose()
+        {
+            foreach (var plugin in Plugins.OfType<IDisposable>())
+            {
+                plugin.Dispose();
+            }
+        }
+    }
+}

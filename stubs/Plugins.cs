@@ -1,0 +1,392 @@
+// Stand-in for the CyveTor client's plug-in contracts (Oblatix.CyveTor.Plugins.*): the plug-in
+// attribute, services, timelines and their types, and the timeline entities (plain property bags
+// whose display name falls back to the default-display-name function they were given).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.CyveTor.Plugins.Activities;
+using Oblatix.CyveTor.Plugins.Folders;
+using Oblatix.CyveTor.Plugins.GroupLists;
+using Oblatix.CyveTor.Plugins.Groups;
+
+namespace Oblatix.CyveTor.Plugins
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class PluginAttribute : Attribute
+    {
+    }
+
+    public interface ITranslator
+    {
+        string GetTranslation(string key);
+    }
+
+    /// <summary>The host's translator without translations: every key stands for itself.</summary>
+    public class KeyTranslator : ITranslator
+    {
+        public string GetTranslation(string key)
+        {
+            return key;
+        }
+    }
+
+    public interface IServiceRegistry
+    {
+        void RegisterInstance<T>(T instance);
+    }
+
+    public abstract class TimelineEntity
+    {
+        public Timelines.Timeline Timeline { get; set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Timelines
+{
+    public class Timeline
+    {
+        private readonly Func<Timeline, string> _getDefaultDisplayName;
+        private string _displayName;
+
+        public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+        {
+            TimelineType = timelineType;
+            TypeName = typeName;
+            GenericTypeName = genericTypeName;
+            _getDefaultDisplayName = getDefaultDisplayName;
+        }
+
+        public TimelineType TimelineType { get; private set; }
+        public string TypeName { get; private set; }
+        public string GenericTypeName { get; private set; }
+        public int TimelineId { get; set; }
+        public string SourceTypeName { get; set; }
+
+        public bool IsLocal
+        {
+            get { return SourceTypeName == LocalSourceTypeName; }
+        }
+
+        public const string LocalSourceTypeName = "CyveTor/Local";
+
+        public string DisplayName
+        {
+            get { return _displayName ?? (_getDefaultDisplayName == null ? null : _getDefaultDisplayName(this)); }
+            set { _displayName = value; }
+        }
+    }
+
+    public class TimelineType
+    {
+        public TimelineType(object spec, string typeName, Func<string> getDefaultDisplayName)
+        {
+            Spec = spec;
+            TypeName = typeName;
+            GetDefaultDisplayName = getDefaultDisplayName;
+        }
+
+        public TimelineType(Func<string> getDescription, Func<Timeline> createTimeline, Func<string> getDefaultDisplayName)
+        {
+            GetDescription = getDescription;
+            CreateTimeline = createTimeline;
+            GetDefaultDisplayName = getDefaultDisplayName;
+        }
+
+        public object Spec { get; private set; }
+        public string TypeName { get; private set; }
+        public Func<string> GetDefaultDisplayName { get; private set; }
+        public Func<string> GetDescription { get; private set; }
+        public Func<Timeline> CreateTimeline { get; private set; }
+        public bool IsDragDropSource { get; private set; }
+        public bool ActivityCanHaveMultipleGroups { get; private set; }
+        public bool IsEditable { get; private set; }
+
+        public TimelineType WithIsDragDropSource(bool isDragDropSource)
+        {
+            IsDragDropSource = isDragDropSource;
+            return this;
+        }
+
+        public TimelineType WithActivityCanHaveMultipleGroups(bool activityCanHaveMultipleGroups)
+        {
+            ActivityCanHaveMultipleGroups = activityCanHaveMultipleGroups;
+            return this;
+        }
+
+        public TimelineType WithIsEditable(bool isEditable)
+        {
+            IsEditable = isEditable;
+            return this;
+        }
+    }
+
+    public interface ITimelineTypeRegistry
+    {
+        void RegisterTimeline(TimelineType timelineType);
+        void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> createEntity);
+    }
+
+    /// <summary>The host's registry of timeline types and of the entity factories of each type.</summary>
+    public class TimelineTypeRegistry : ITimelineTypeRegistry
+    {
+        public readonly List<TimelineType> TimelineTypes = new List<TimelineType>();
+        public readonly List<KeyValuePair<string, Func<object>>> EntityFactories = new List<KeyValuePair<string, Func<object>>>();
+
+        public void RegisterTimeline(TimelineType timelineType)
+        {
+            TimelineTypes.Add(timelineType);
+        }
+
+        public void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> createEntity)
+        {
+            EntityFactories.Add(new KeyValuePair<string, Func<object>>(timelineTypeName, () => createEntity()));
+        }
+
+        public TimelineType GetTimelineType(string typeName)
+        {
+            return TimelineTypes.FirstOrDefault(t => t.TypeName == typeName);
+        }
+
+        /// <summary>An entity of type T made by the first factory registered for the timeline type that makes one.</summary>
+        public T CreateEntity<T>(string timelineTypeName)
+        {
+            return EntityFactories.Where(f => f.Key == timelineTypeName).Select(f => f.Value()).OfType<T>().FirstOrDefault();
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Activities
+{
+    public class Activity : TimelineEntity
+    {
+        private readonly Func<Activity, string> _getDefaultDisplayName;
+        private string _displayName;
+
+        public Activity()
+        {
+        }
+
+        public Activity(Func<Activity, string> getDefaultDisplayName)
+        {
+            _getDefaultDisplayName = getDefaultDisplayName;
+        }
+
+        public string DisplayName
+        {
+            get { return _displayName ?? (_getDefaultDisplayName == null ? null : _getDefaultDisplayName(this)); }
+            set { _displayName = value; }
+        }
+
+        public Group Group { get; set; }
+        public GroupList GroupList { get; set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Groups
+{
+    public class Group : TimelineEntity
+    {
+        private readonly Func<Group, string> _getDefaultDisplayName;
+        private string _displayName;
+
+        public Group()
+        {
+        }
+
+        public Group(Func<Group, string> getDefaultDisplayName)
+        {
+            _getDefaultDisplayName = getDefaultDisplayName;
+        }
+
+        public string DisplayName
+        {
+            get { return _displayName ?? (_getDefaultDisplayName == null ? null : _getDefaultDisplayName(this)); }
+            set { _displayName = value; }
+        }
+
+        public string Key { get; set; }
+        public bool KeyHashStored { get; set; }
+    }
+
+    public interface IGroupRepository
+    {
+    }
+
+    /// <summary>The groups that the host keeps; the plug-ins only hand it on.</summary>
+    public class GroupRepository : IGroupRepository
+    {
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Folders
+{
+    public class Folder : TimelineEntity
+    {
+        private readonly Func<Folder, string> _getDefaultDisplayName;
+        private string _displayName;
+
+        public Folder()
+        {
+        }
+
+        public Folder(Func<Folder, string> getDefaultDisplayName)
+        {
+            _getDefaultDisplayName = getDefaultDisplayName;
+        }
+
+        public string DisplayName
+        {
+            get { return _displayName ?? (_getDefaultDisplayName == null ? null : _getDefaultDisplayName(this)); }
+            set { _displayName = value; }
+        }
+
+        public string Key { get; set; }
+        public bool KeyHashStored { get; set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.GroupLists
+{
+    public class GroupList : TimelineEntity, IEnumerable<Group>
+    {
+        public readonly List<Group> Groups = new List<Group>();
+
+        public IEnumerator<Group> GetEnumerator()
+        {
+            return Groups.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Documents
+{
+    public enum DocumentCacheOption
+    {
+        Enabled,
+        Disabled
+    }
+
+    public enum DocumentType
+    {
+        None
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class DocumentRetreiverAttribute : Attribute
+    {
+        public DocumentCacheOption DocumentCacheOption { get; set; }
+        public int CallOrder { get; set; }
+    }
+
+    public interface IDocumentRetreiver
+    {
+        DocumentInfo GetDocument(ApplicationInfo application);
+    }
+
+    public class ApplicationInfo
+    {
+        public ApplicationInfo(string processName, string windowTitle)
+        {
+            ProcessName = processName;
+            WindowTitle = windowTitle;
+        }
+
+        public string ProcessName { get; private set; }
+        public string WindowTitle { get; private set; }
+    }
+
+    public class DocumentInfo
+    {
+        public string DocumentDisplayName { get; set; }
+        public string DocumentGroupName { get; set; }
+        public string DocumentName { get; set; }
+        public DocumentType DocumentType { get; set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Timelines.Applications
+{
+    public class ApplicationActivity : Activity
+    {
+    }
+
+    public class ApplicationGroup : Group
+    {
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Timelines.ComputerUsage
+{
+    public class ComputerUsageActivity : Activity
+    {
+        public ComputerUsageActivity(Func<Activity, string> getDefaultDisplayName) : base(getDefaultDisplayName)
+        {
+        }
+    }
+
+    public class ComputerUsageGroup : Group
+    {
+        public ComputerUsageGroup(Func<Group, string> getDefaultDisplayName) : base(getDefaultDisplayName)
+        {
+        }
+    }
+
+    public static class ComputerUsageKeys
+    {
+        public static string GetTranslationKeyFromKey(string key)
+        {
+            return "ComputerUsage." + key;
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Timelines.Documents
+{
+    public class DocumentActivity : Activity
+    {
+    }
+
+    public class DocumentGroup : Group
+    {
+    }
+
+    public class DocumentFolder : Folder
+    {
+        public DocumentFolder(Func<Folder, string> getDefaultDisplayName) : base(getDefaultDisplayName)
+        {
+        }
+    }
+
+    public static class DocumentFolderKeys
+    {
+        public static string GetTranslationKeyFromKey(string key)
+        {
+            return "DocumentFolder." + key;
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Plugins.Timelines.Tags
+{
+    public class TagActivity : Activity
+    {
+        public TagActivity(Func<Activity, string> getDefaultDisplayName) : base(getDefaultDisplayName)
+        {
+        }
+
+        public IEnumerable<Group> Groups
+        {
+            get { return GroupList ?? Enumerable.Empty<Group>(); }
+        }
+    }
+
+    public class TagGroup : Group
+    {
+    }
+}
