@@ -1,17 +1,16 @@
 // Stand-in for the CyveTor client's common layer (Oblatix.CyveTor.Common.*): settings, plug-in
 // context, the generic and computer-usage timeline parts that the core plug-ins register, the server
-// source type's base plug-in and the timeline repository.
+// source type's base plug-in, the event hub and the data layer's update events.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Oblatix.CyveTor.Client.ActivityTimelines;
-using Oblatix.CyveTor.Client.Plugins;
 using Oblatix.CyveTor.Client.Plugins.ServerSourceType;
 using Oblatix.CyveTor.Common.ObjectBuilding;
 using Oblatix.CyveTor.Plugins.Activities;
 using Oblatix.CyveTor.Plugins.Folders;
 using Oblatix.CyveTor.Plugins.GroupLists;
 using Oblatix.CyveTor.Plugins.Groups;
-using Oblatix.CyveTor.Plugins.Timelines;
 
 namespace Oblatix.CyveTor.Common
 {
@@ -113,26 +112,92 @@ namespace Oblatix.CyveTor.Common.Plugins.ServerSourceType
     }
 }
 
-namespace Oblatix.CyveTor.Common.ActivityTimelines.Timelines
+namespace Oblatix.CyveTor.Common
 {
-    public interface ITimelineRepository
+    public interface IEventHub
     {
-        Timeline GetLocalTimeline(string timelineTypeName);
+        void Subscribe<TEvent>(Action<TEvent> handler);
+        void Publish<TEvent>(TEvent @event);
     }
 
-    /// <summary>The timelines that the host keeps, as held by its timeline cache.</summary>
-    public class TimelineRepository : ITimelineRepository
+    /// <summary>Hands each published event to the subscribers of its type, in the order they subscribed.</summary>
+    public class EventHub : IEventHub
     {
-        private readonly TimelineCache _timelineCache;
+        private readonly List<KeyValuePair<Type, Action<object>>> _subscriptions = new List<KeyValuePair<Type, Action<object>>>();
 
-        public TimelineRepository(TimelineCache timelineCache)
+        public void Subscribe<TEvent>(Action<TEvent> handler)
         {
-            _timelineCache = timelineCache;
+            lock (_subscriptions)
+            {
+                _subscriptions.Add(new KeyValuePair<Type, Action<object>>(typeof(TEvent), e => handler((TEvent)e)));
+            }
         }
 
-        public Timeline GetLocalTimeline(string timelineTypeName)
+        public void Publish<TEvent>(TEvent @event)
         {
-            return _timelineCache.AllTimelines.FirstOrDefault(t => t.IsLocal && t.TypeName == timelineTypeName);
+            KeyValuePair<Type, Action<object>>[] subscriptions;
+            lock (_subscriptions)
+            {
+                subscriptions = _subscriptions.Where(s => s.Key.IsInstanceOfType(@event)).ToArray();
+            }
+            foreach (var subscription in subscriptions)
+            {
+                subscription.Value(@event);
+            }
         }
+    }
+}
+
+// Events that the client's data layer publishes when it has committed changes of timeline entities.
+namespace Oblatix.CyveTor.Common.ActivityTimelines.Activities
+{
+    public class ActivityUpdateCommitedEvent
+    {
+        public ActivityUpdateCommitedEvent(bool batchUpdated, IEnumerable<Activity> created, IEnumerable<Activity> updated, IEnumerable<Activity> deleted)
+        {
+            BatchUpdated = batchUpdated;
+            Created = created;
+            Updated = updated;
+            Deleted = deleted;
+        }
+
+        public bool BatchUpdated { get; private set; }
+        public IEnumerable<Activity> Created { get; private set; }
+        public IEnumerable<Activity> Updated { get; private set; }
+        public IEnumerable<Activity> Deleted { get; private set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Common.ActivityTimelines.Groups
+{
+    public class GroupUpdateCommitedEvent
+    {
+        public GroupUpdateCommitedEvent(IEnumerable<Group> created, IEnumerable<Group> updated, IEnumerable<Group> deleted)
+        {
+            Created = created;
+            Updated = updated;
+            Deleted = deleted;
+        }
+
+        public IEnumerable<Group> Created { get; private set; }
+        public IEnumerable<Group> Updated { get; private set; }
+        public IEnumerable<Group> Deleted { get; private set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Common.ActivityTimelines.GroupLists
+{
+    public class GroupListUpdateCommitedEvent
+    {
+        public GroupListUpdateCommitedEvent(IEnumerable<GroupList> created, IEnumerable<GroupList> updated, IEnumerable<GroupList> deleted)
+        {
+            Created = created;
+            Updated = updated;
+            Deleted = deleted;
+        }
+
+        public IEnumerable<GroupList> Created { get; private set; }
+        public IEnumerable<GroupList> Updated { get; private set; }
+        public IEnumerable<GroupList> Deleted { get; private set; }
     }
 }

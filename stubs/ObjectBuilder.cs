@@ -1,9 +1,18 @@
-// Stand-in for the CyveTor client's object builder and service registry: builds classes by
-// constructor injection from the registered instances and from concrete types.
+// Stand-in for the CyveTor client's object builder, service registry and service locator: builds
+// classes by constructor injection from the registered instances and from concrete types.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatix.CyveTor.Plugins;
+using Oblatix.CyveTor.Shared.Ioc;
+
+namespace Oblatix.CyveTor.Shared.Ioc
+{
+    public interface IServiceLocator
+    {
+        T GetInstance<T>();
+    }
+}
 
 namespace Oblatix.CyveTor.Common.ObjectBuilding
 {
@@ -12,27 +21,39 @@ namespace Oblatix.CyveTor.Common.ObjectBuilding
         T Build<T>();
     }
 
-    public class ServiceContainer : IObjectBuilder, IServiceRegistry
+    public class ServiceContainer : IObjectBuilder, IServiceRegistry, IServiceLocator
     {
-        private readonly Dictionary<Type, List<object>> _instances = new Dictionary<Type, List<object>>();
+        private readonly Dictionary<Type, List<Lazy<object>>> _instances = new Dictionary<Type, List<Lazy<object>>>();
 
         public ServiceContainer()
         {
             RegisterInstance<IObjectBuilder>(this);
             RegisterInstance<IServiceRegistry>(this);
+            RegisterInstance<IServiceLocator>(this);
         }
 
         public void RegisterInstance<T>(T instance)
         {
-            Register(typeof(T), instance);
+            Register(typeof(T), new Lazy<object>(() => instance));
         }
 
-        public void Register(Type serviceType, object instance)
+        /// <summary>Registers one instance of T, built when it is first asked for.</summary>
+        public void RegisterInstance<T>()
         {
-            List<object> instances;
+            RegisterInstance<T, T>();
+        }
+
+        public void RegisterInstance<TImplementation, TService>() where TImplementation : TService
+        {
+            Register(typeof(TService), new Lazy<object>(() => Build(typeof(TImplementation))));
+        }
+
+        private void Register(Type serviceType, Lazy<object> instance)
+        {
+            List<Lazy<object>> instances;
             if (!_instances.TryGetValue(serviceType, out instances))
             {
-                _instances[serviceType] = instances = new List<object>();
+                _instances[serviceType] = instances = new List<Lazy<object>>();
             }
             instances.Add(instance);
         }
@@ -40,8 +61,8 @@ namespace Oblatix.CyveTor.Common.ObjectBuilding
         /// <summary>Every instance registered under the type, in the order of registration.</summary>
         public IEnumerable<T> GetAll<T>()
         {
-            List<object> instances;
-            return _instances.TryGetValue(typeof(T), out instances) ? instances.Cast<T>() : Enumerable.Empty<T>();
+            List<Lazy<object>> instances;
+            return _instances.TryGetValue(typeof(T), out instances) ? instances.Select(i => (T)i.Value) : Enumerable.Empty<T>();
         }
 
         public T Build<T>()
@@ -49,7 +70,7 @@ namespace Oblatix.CyveTor.Common.ObjectBuilding
             return (T)Build(typeof(T));
         }
 
-        public T Resolve<T>()
+        public T GetInstance<T>()
         {
             return (T)Resolve(typeof(T));
         }
@@ -70,10 +91,10 @@ namespace Oblatix.CyveTor.Common.ObjectBuilding
 
         public object Resolve(Type type)
         {
-            List<object> instances;
+            List<Lazy<object>> instances;
             if (_instances.TryGetValue(type, out instances))
             {
-                return instances.Last();
+                return instances.Last().Value;
             }
             if (type.IsAbstract || type.IsInterface || type.IsPrimitive || type == typeof(string))
             {

@@ -4,7 +4,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Oblatix.CyveTor.Plugins.Activities;
 using Oblatix.CyveTor.Plugins.Folders;
 using Oblatix.CyveTor.Plugins.GroupLists;
@@ -33,7 +35,9 @@ namespace Oblatix.CyveTor.Plugins
 
     public interface IServiceRegistry
     {
+        void RegisterInstance<T>();
         void RegisterInstance<T>(T instance);
+        void RegisterInstance<TImplementation, TService>() where TImplementation : TService;
     }
 
     public abstract class TimelineEntity
@@ -121,6 +125,29 @@ namespace Oblatix.CyveTor.Plugins.Timelines
         }
     }
 
+    /// <summary>Settings of type T kept as XML in a timeline's or an activity's text data.</summary>
+    public class TextDataSerializer<T> where T : new()
+    {
+        private readonly XmlSerializer _serializer = new XmlSerializer(typeof(T));
+        private T _data = new T();
+
+        public string TextData
+        {
+            get
+            {
+                var writer = new StringWriter();
+                _serializer.Serialize(writer, _data);
+                return writer.ToString();
+            }
+            set { _data = string.IsNullOrEmpty(value) ? new T() : (T)_serializer.Deserialize(new StringReader(value)); }
+        }
+
+        public T Data
+        {
+            get { return _data; }
+        }
+    }
+
     public interface ITimelineTypeRegistry
     {
         void RegisterTimeline(TimelineType timelineType);
@@ -205,6 +232,7 @@ namespace Oblatix.CyveTor.Plugins.Groups
             set { _displayName = value; }
         }
 
+        public int GroupId { get; set; }
         public string Key { get; set; }
         public bool KeyHashStored { get; set; }
     }
@@ -251,6 +279,8 @@ namespace Oblatix.CyveTor.Plugins.GroupLists
     public class GroupList : TimelineEntity, IEnumerable<Group>
     {
         public readonly List<Group> Groups = new List<Group>();
+
+        public int GroupListId { get; set; }
 
         public IEnumerator<Group> GetEnumerator()
         {
@@ -388,5 +418,10 @@ namespace Oblatix.CyveTor.Plugins.Timelines.Tags
 
     public class TagGroup : Group
     {
+    }
+
+    public class TagActivityTextData
+    {
+        public string Notes { get; set; }
     }
 }

@@ -21,7 +21,10 @@ namespace Backend.Tests
             {
                 _host.Dispose();
             }
-            Directory.Delete(DataFolder, true);
+            if (Directory.Exists(DataFolder))
+            {
+                Directory.Delete(DataFolder, true);
+            }
         }
     }
 }

@@ -11,12 +11,21 @@ using Oblatix.CyveTor.Client.Plugins.AutoTagType.AutoTagsEditorShell;
 using Oblatix.CyveTor.Client.Plugins.AutoTagType.Dto;
 using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
+using Oblatix.CyveTor.Common.DataAccess;
+using Oblatix.CyveTor.Common.Infrastructure.UnitOfWork;
 using Oblatix.CyveTor.Common.ObjectBuilding;
+using Oblatix.CyveTor.Common.Servers;
+using Oblatix.CyveTor.Common.Servers.Repositories;
+using Oblatix.CyveTor.Common.Servers.ServerTags;
 using Oblatix.CyveTor.Common.ServiceProviders.Manager;
+using Oblatix.CyveTor.Common.TagSources;
+using Oblatix.CyveTor.Common.TagSources.LocalTagTimeline;
 using Oblatix.CyveTor.Plugins;
 using Oblatix.CyveTor.Plugins.Documents;
+using Oblatix.CyveTor.Plugins.GroupLists;
 using Oblatix.CyveTor.Plugins.Groups;
 using Oblatix.CyveTor.Plugins.Timelines;
+using TagPlugins.LocalTagRepository;
 
 namespace CyveTor.ExampleHost
 {
@@ -31,6 +40,10 @@ namespace CyveTor.ExampleHost
         public readonly DayViewRegistry DayView = new DayViewRegistry();
         public readonly ContentTypeRegistry<AutoTag, AutoTagViewItem> AutoTagContentType = new ContentTypeRegistry<AutoTag, AutoTagViewItem>();
         public readonly TimelineCache TimelineCache = new TimelineCache();
+        public readonly EventHub EventHub = new EventHub();
+        public readonly LocalDatabase Database;
+        public readonly TagSourceCache TagSourceCache;
+        public readonly TagSourceService TagSources;
         public readonly List<object> Plugins = new List<object>();
         private readonly string _dataFolder;
 
@@ -42,22 +55,59 @@ namespace CyveTor.ExampleHost
             Services.RegisterInstance<ITranslator>(new KeyTranslator());
             Services.RegisterInstance(new ApplicationSettings(Path.Combine(_dataFolder, "Settings")));
             Services.RegisterInstance<ITimelineTypeRegistry>(TimelineTypes);
+            Services.RegisterInstance(TimelineTypes);
             Services.RegisterInstance<ISourceTypeRegistry>(SourceTypes);
             Services.RegisterInstance<IDayCommandRegistry>(DayView);
             Services.RegisterInstance<IDayToolbarRegistry>(DayView);
             Services.RegisterInstance<IContentTypeRegistry<AutoTag, AutoTagViewItem>>(AutoTagContentType);
             Services.RegisterInstance(TimelineCache);
-            Services.RegisterInstance<ITimelineRepository>(new TimelineRepository(TimelineCache));
             Services.RegisterInstance<IGroupRepository>(new GroupRepository());
+            Services.RegisterInstance<IEventHub>(EventHub);
+
+            Database = new LocalDatabase(Path.Combine(_dataFolder, "CyveTor.db"));
+            Services.RegisterInstance(Database);
+            Services.RegisterInstance<IDbGateway>(Database);
+            Services.RegisterInstance<IDbCommandFactory>(Database);
+            Services.RegisterInstance<IDbConnectionPool>(Database);
+            Services.RegisterInstance<Func<IUnitOfWork>>(Database.BeginUnitOfWork);
+            Services.RegisterInstance<ITimelineRepository>(Services.Build<TimelineRepository>());
+            Services.RegisterInstance<IGroupListRepository>(Services.Build<GroupListRepository>());
+            Services.RegisterInstance<IServerRepository>(Services.Build<ServerRepository>());
+            Services.RegisterInstance(Services.Build<ServerCache>());
+            Services.RegisterInstance<IWebClientService>(new WebClientService());
+            TagSourceCache = Services.Build<TagSourceCache>();
+            Services.RegisterInstance<ITagSourceCache>(TagSourceCache);
+            Services.RegisterInstance(TagSourceCache);
+            TagSources = Services.Build<TagSourceService>();
+            Services.RegisterInstance(TagSources);
 
             foreach (var assembly in FindPluginAssemblies(AppDomain.CurrentDomain.BaseDirectory))
             {
                 var name = assembly.GetName().Name;
                 var context = new PluginContext(name, Path.Combine(_dataFolder, "Plugins", name), Path.GetDirectoryName(assembly.Location));
-                foreach (var type in assembly.GetTypes().Where(t => t.IsDefined(typeof(PluginAttribute), false)).OrderBy(t => t.FullName))
+                foreach (var type in LoadableTypes(assembly).Where(t => t.IsDefined(typeof(PluginAttribute), false)).OrderBy(t => t.FullName))
                 {
                     Plugins.Add(Services.Build(type, context));
                 }
+            }
+
+            TagSources.RegisterTagSource(new TagSourceDescriptor("CyveTor.TagSource.ServerTags", Services.Build<ServerTagSource>()));
+            TagSources.RegisterTagSource(new TagSourceDescriptor("CyveTor.TagSource.LocalTagTimeline", Services.Build<LocalTagTimelineTagSource>()));
+            TagSources.RegisterTagSource(new TagSourceDescriptor("CyveTor.TagSource.LocalTagRepository",
+                Services.Build<LocalTagRepositoryTagSource>(), () => new LocalTagRepositoryTagSettingsViewModel()));
+            TagSources.Initialize();
+        }
+
+        /// <summary>The assembly's types but its views, whose WPF does not run here.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
             }
         }
 
@@ -101,6 +151,12 @@ namespace CyveTor.ExampleHost
                         break;
                     case "title":
                         FindDocument(words, output);
+                        break;
+                    case "tagsource":
+                        EditTagSource(words, output);
+                        break;
+                    case "tags":
+                        RefreshTags(output);
                         break;
                     default:
                         output.AppendLine("Unknown command: " + words[0]);
@@ -213,11 +269,71 @@ namespace CyveTor.ExampleHost
             output.AppendLine("Display name: " + document.DocumentDisplayName);
         }
 
+        private void EditTagSource(IList<string> words, StringBuilder output)
+        {
+            var tagSource = TagSources.GetTagSources().Single(t => t.ServiceInfo.Id == words[1]);
+            if (tagSource.CreateSettingsViewModel == null)
+            {
+                output.AppendLine("The tag source has no settings");
+                return;
+            }
+            var instance = TagSources.GetTagSourceInstances().FirstOrDefault(i => i.TagSource == tagSource);
+            var viewModel = tagSource.CreateSettingsViewModel();
+            viewModel.Initialize(instance == null ? null : instance.Settings);
+            if (words.Count > 2)
+            {
+                foreach (var assignment in words.Skip(2))
+                {
+                    Properties.Set(viewModel, assignment);
+                }
+                Properties.LetTimersRun(TimeSpan.FromSeconds(2.5));
+            }
+            Properties.Print(viewModel, output);
+            if (!viewModel.BeforeOk().Result)
+            {
+                output.AppendLine("Not saved");
+                return;
+            }
+            viewModel.OnOk().Wait();
+            var saved = instance == null
+                ? TagSourceInstance.CreateNew(tagSource, tagSource.ServiceInfo.Id, null, false, viewModel.Settings)
+                : new TagSourceInstance(instance.Id, tagSource, instance.Name, instance.Description, instance.IsApprovedTagSource, viewModel.Settings,
+                    instance.LastSuccessUpdateTime, instance.LastUpdateTime, instance.LastUpdateError);
+            TagSources.SaveTagSourceInstance(saved);
+            output.AppendLine("Saved instance " + saved.Id);
+        }
+
+        private void RefreshTags(StringBuilder output)
+        {
+            foreach (var instance in TagSources.GetTagSourceInstances())
+            {
+                if (instance.TagSource == null)
+                {
+                    continue;
+                }
+                TagSources.Refresh(instance);
+                string cacheTimestamp;
+                var items = TagSourceCache.GetItems(instance.Id, out cacheTimestamp);
+                output.AppendLine(string.Format("Instance {0} {1} ({2}){3}{4}{5}", instance.Id, instance.Name, instance.TagSource.ServiceInfo.Id,
+                    instance.IsApprovedTagSource ? ", approved" : "", cacheTimestamp == null ? "" : ", timestamp " + cacheTimestamp,
+                    instance.LastUpdateError == null ? "" : ", error: " + instance.LastUpdateError));
+                foreach (var item in items)
+                {
+                    output.Append("  " + string.Join(", ", item.Tags));
+                    foreach (var property in item.GetType().GetProperties().Where(p => p.Name != "Tags" && p.GetValue(item) != null))
+                    {
+                        output.Append("; " + property.Name + "=" + property.GetValue(item));
+                    }
+                    output.AppendLine();
+                }
+            }
+        }
+
         public void Dispose()
         {
-            foreach (var plugin in Plugins.OfType<IDisposable>())
+            foreach (var disposable in Plugins.Concat(TagSources.GetTagSources().Select(t => t.TagSource)).OfType<IDisposable>())
             {
-                plugin.Dispose();
+                disposable.Dispose();
             }
         }
     }
