@@ -149,55 +149,55 @@ namespace Oblatix.CyveTor.Common
 }
 
 // Events that the client's data layer publishes when it has committed changes of timeline entities.
-namespace Oblatix.CyveTor.Common.ActivityTimelines.Activities
+namespace Oblatix.CyveTor.Common.ActivityTimelines
 {
-    public class ActivityUpdateCommitedEvent
+    public abstract class EntityUpdateCommitedEvent<TEntity>
     {
-        public ActivityUpdateCommitedEvent(bool batchUpdated, IEnumerable<Activity> created, IEnumerable<Activity> updated, IEnumerable<Activity> deleted)
+        protected EntityUpdateCommitedEvent(IEnumerable<TEntity> created, IEnumerable<TEntity> updated, IEnumerable<TEntity> deleted)
         {
-            BatchUpdated = batchUpdated;
             Created = created;
             Updated = updated;
             Deleted = deleted;
         }
 
+        public IEnumerable<TEntity> Created { get; private set; }
+        public IEnumerable<TEntity> Updated { get; private set; }
+        public IEnumerable<TEntity> Deleted { get; private set; }
+    }
+}
+
+namespace Oblatix.CyveTor.Common.ActivityTimelines.Activities
+{
+    public class ActivityUpdateCommitedEvent : EntityUpdateCommitedEvent<Activity>
+    {
+        public ActivityUpdateCommitedEvent(bool batchUpdated, IEnumerable<Activity> created, IEnumerable<Activity> updated, IEnumerable<Activity> deleted)
+            : base(created, updated, deleted)
+        {
+            BatchUpdated = batchUpdated;
+        }
+
         public bool BatchUpdated { get; private set; }
-        public IEnumerable<Activity> Created { get; private set; }
-        public IEnumerable<Activity> Updated { get; private set; }
-        public IEnumerable<Activity> Deleted { get; private set; }
     }
 }
 
 namespace Oblatix.CyveTor.Common.ActivityTimelines.Groups
 {
-    public class GroupUpdateCommitedEvent
+    public class GroupUpdateCommitedEvent : EntityUpdateCommitedEvent<Group>
     {
         public GroupUpdateCommitedEvent(IEnumerable<Group> created, IEnumerable<Group> updated, IEnumerable<Group> deleted)
+            : base(created, updated, deleted)
         {
-            Created = created;
-            Updated = updated;
-            Deleted = deleted;
         }
-
-        public IEnumerable<Group> Created { get; private set; }
-        public IEnumerable<Group> Updated { get; private set; }
-        public IEnumerable<Group> Deleted { get; private set; }
     }
 }
 
 namespace Oblatix.CyveTor.Common.ActivityTimelines.GroupLists
 {
-    public class GroupListUpdateCommitedEvent
+    public class GroupListUpdateCommitedEvent : EntityUpdateCommitedEvent<GroupList>
     {
         public GroupListUpdateCommitedEvent(IEnumerable<GroupList> created, IEnumerable<GroupList> updated, IEnumerable<GroupList> deleted)
+            : base(created, updated, deleted)
         {
-            Created = created;
-            Updated = updated;
-            Deleted = deleted;
         }
-
-        public IEnumerable<GroupList> Created { get; private set; }
-        public IEnumerable<GroupList> Updated { get; private set; }
-        public IEnumerable<GroupList> Deleted { get; private set; }
     }
 }
