@@ -5,7 +5,10 @@
 using System;
 using System.Collections.Generic;
 using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
+using Oblatix.CyveTor.Client.Views;
 using Oblatix.CyveTor.Plugins.Activities;
+using Oblatix.CyveTor.Plugins.Folders;
+using Oblatix.CyveTor.Plugins.GroupLists;
 using Oblatix.CyveTor.Plugins.Groups;
 using Oblatix.CyveTor.Plugins.Timelines;
 
@@ -24,12 +27,53 @@ namespace Oblatix.CyveTor.Client.Views.DayView
             Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete);
     }
 
+    /// <summary>What a loader loaded for a timeline: its activities and folders and the timestamp to get updates after.</summary>
     public class DayViewLoadResult
     {
+        public DayViewLoadResult(Activity[] activities, Folder[] folders, object timestamp)
+        {
+            Activities = activities;
+            Folders = folders;
+            Timestamp = timestamp;
+        }
+
+        public DayViewLoadResult(Dictionary<Timeline, Activity[]> activitiesByTimeline)
+        {
+            ActivitiesByTimeline = activitiesByTimeline;
+        }
+
+        public Activity[] Activities { get; private set; }
+        public Folder[] Folders { get; private set; }
+        public object Timestamp { get; private set; }
+        public Dictionary<Timeline, Activity[]> ActivitiesByTimeline { get; private set; }
     }
 
+    /// <summary>What changed in a timeline since a timestamp, and the timestamp to get the next updates after.</summary>
     public class DayViewUpdateResult
     {
+        public DayViewUpdateResult(Activity[] updatedActivities, string[] deletedActivityIds, Group[] updatedGroups, string[] deletedGroupIds,
+            GroupList[] updatedGroupLists, string[] deletedGroupListIds, Folder[] updatedFolders, string[] deletedFolderIds, object timestamp)
+        {
+            UpdatedActivities = updatedActivities;
+            DeletedActivityIds = deletedActivityIds;
+            UpdatedGroups = updatedGroups;
+            DeletedGroupIds = deletedGroupIds;
+            UpdatedGroupLists = updatedGroupLists;
+            DeletedGroupListIds = deletedGroupListIds;
+            UpdatedFolders = updatedFolders;
+            DeletedFolderIds = deletedFolderIds;
+            Timestamp = timestamp;
+        }
+
+        public Activity[] UpdatedActivities { get; private set; }
+        public string[] DeletedActivityIds { get; private set; }
+        public Group[] UpdatedGroups { get; private set; }
+        public string[] DeletedGroupIds { get; private set; }
+        public GroupList[] UpdatedGroupLists { get; private set; }
+        public string[] DeletedGroupListIds { get; private set; }
+        public Folder[] UpdatedFolders { get; private set; }
+        public string[] DeletedFolderIds { get; private set; }
+        public object Timestamp { get; private set; }
     }
 }
 
@@ -41,6 +85,7 @@ namespace Oblatix.CyveTor.Client.ActivityTimelines
         void RegisterDayViewUpdater(string sourceTypeName, Views.DayView.IDayViewUpdater updater);
         void RegisterActivityFetcher(string sourceTypeName, Plugins.IActivityFetcher fetcher);
         void RegisterSourceType(SourceType sourceType);
+        void RegisterAddTimelineViewModelFactory(string sourceTypeName, Func<WizardModel<TimelineEditorWizardState>> createViewModel);
     }
 
     public class SourceType
@@ -57,6 +102,13 @@ namespace Oblatix.CyveTor.Client.ActivityTimelines
         public int Order { get; private set; }
         public string Icon32Path { get; private set; }
         public Func<string> GetDescription { get; private set; }
+        public WebTopicId HelpTopic { get; private set; }
+
+        public SourceType WithHelpTopic(WebTopicId helpTopic)
+        {
+            HelpTopic = helpTopic;
+            return this;
+        }
 
         public SourceType WithIcon32Path(string icon32Path)
         {
@@ -78,6 +130,13 @@ namespace Oblatix.CyveTor.Client.ActivityTimelines
         public readonly Dictionary<string, Views.DayView.IDayViewLoader> DayViewLoaders = new Dictionary<string, Views.DayView.IDayViewLoader>();
         public readonly Dictionary<string, Views.DayView.IDayViewUpdater> DayViewUpdaters = new Dictionary<string, Views.DayView.IDayViewUpdater>();
         public readonly Dictionary<string, Plugins.IActivityFetcher> ActivityFetchers = new Dictionary<string, Plugins.IActivityFetcher>();
+        public readonly Dictionary<string, Func<WizardModel<TimelineEditorWizardState>>> AddTimelineViewModelFactories =
+            new Dictionary<string, Func<WizardModel<TimelineEditorWizardState>>>();
+
+        public void RegisterAddTimelineViewModelFactory(string sourceTypeName, Func<WizardModel<TimelineEditorWizardState>> createViewModel)
+        {
+            AddTimelineViewModelFactories[sourceTypeName] = createViewModel;
+        }
 
         public void RegisterDayViewLoader(string sourceTypeName, Views.DayView.IDayViewLoader loader)
         {

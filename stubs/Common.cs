@@ -1,6 +1,6 @@
 // Stand-in for the CyveTor client's common layer (Oblatix.CyveTor.Common.*): settings, plug-in
 // context, the generic and computer-usage timeline parts that the core plug-ins register, the server
-// source type's base plug-in, the event hub and the data layer's update events.
+// source type's base plug-in, the event hub, the data layer's update events and local dates.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +22,20 @@ namespace Oblatix.CyveTor.Common
         }
 
         public string LocalSettingsFolder { get; private set; }
+    }
+
+    /// <summary>Local dates as whole days (days since 0001-01-01), as the activities keep them.</summary>
+    public static class DateTimeHelper
+    {
+        public static int AsStartDate(this DateTime dateTime)
+        {
+            return (int)(dateTime.Date.Ticks / TimeSpan.TicksPerDay);
+        }
+
+        public static DateTime AsStartDateTime(int date)
+        {
+            return new DateTime(date * TimeSpan.TicksPerDay);
+        }
     }
 }
 

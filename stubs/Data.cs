@@ -260,19 +260,39 @@ namespace Oblatix.CyveTor.Common.ActivityTimelines.Timelines
 
         public Timeline GetLocalTimeline(string timelineTypeName)
         {
-            var row = _database.Query("select TimelineId, DisplayName, GenericTypeName from Timeline where SourceTypeName = @p0 and TypeName = @p1",
-                Timeline.LocalSourceTypeName, timelineTypeName).FirstOrDefault();
-            if (row == null)
+            return GetAll().FirstOrDefault(t => t.IsLocal && t.TypeName == timelineTypeName);
+        }
+
+        /// <summary>Every kept timeline, made again by the factory of its type.</summary>
+        public IEnumerable<Timeline> GetAll()
+        {
+            return _database.Query("select TimelineId, TypeName, GenericTypeName, SourceTypeName, DisplayName, SourceAddress, TextData, UpdateInterval from Timeline order by TimelineId")
+                .Select(row =>
+                {
+                    var timeline = _timelineTypeRegistry.Create((string)row[1], (string)row[2]);
+                    timeline.TimelineId = Convert.ToInt32(row[0]);
+                    timeline.SourceTypeName = (string)row[3];
+                    timeline.DisplayName = (string)row[4];
+                    timeline.SourceAddress = (string)row[5];
+                    timeline.TextData = (string)row[6];
+                    timeline.UpdateInterval = TimeSpan.FromSeconds(Convert.ToInt32(row[7] ?? 0));
+                    return timeline;
+                }).ToList();
+        }
+
+        /// <summary>Keeps a new timeline (giving it its id) or the changes of a kept one.</summary>
+        public void Save(Timeline timeline)
+        {
+            var values = new object[] { timeline.TypeName, timeline.GenericTypeName, timeline.SourceTypeName, timeline.DisplayName, timeline.SourceAddress,
+                timeline.TextData, (int)timeline.UpdateInterval.TotalSeconds, timeline.TimelineId };
+            if (timeline.TimelineId != 0)
             {
-                return null;
+                _database.Execute("update Timeline set TypeName = @p0, GenericTypeName = @p1, SourceTypeName = @p2, DisplayName = @p3, SourceAddress = @p4, " +
+                    "TextData = @p5, UpdateInterval = @p6 where TimelineId = @p7", values);
+                return;
             }
-            var timelineType = _timelineTypeRegistry.GetTimelineType(timelineTypeName);
-            return new Timeline(timelineType, timelineTypeName, (string)row[2], t => timelineType == null ? null : timelineType.GetDefaultDisplayName())
-            {
-                TimelineId = Convert.ToInt32(row[0]),
-                DisplayName = (string)row[1],
-                SourceTypeName = Timeline.LocalSourceTypeName
-            };
+            timeline.TimelineId = Convert.ToInt32(_database.Query("insert into Timeline (TypeName, GenericTypeName, SourceTypeName, DisplayName, SourceAddress, " +
+                "TextData, UpdateInterval) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6); select last_insert_rowid()", values).Single()[0]);
         }
     }
 }

@@ -19,6 +19,11 @@ namespace Oblatix.CyveTor.Plugins
     {
     }
 
+    public interface ITimelineEntityFactory
+    {
+        T Create<T>(Timelines.Timeline timeline);
+    }
+
     public interface ITranslator
     {
         string GetTranslation(string key);
@@ -66,6 +71,9 @@ namespace Oblatix.CyveTor.Plugins.Timelines
         public string GenericTypeName { get; private set; }
         public int TimelineId { get; set; }
         public string SourceTypeName { get; set; }
+        public string SourceAddress { get; set; }
+        public TimeSpan UpdateInterval { get; set; }
+        public virtual string TextData { get; set; }
 
         public bool IsLocal
         {
@@ -151,18 +159,44 @@ namespace Oblatix.CyveTor.Plugins.Timelines
     public interface ITimelineTypeRegistry
     {
         void RegisterTimeline(TimelineType timelineType);
+        void RegisterTimelineFactory<T>(string timelineTypeName, Func<T> createTimeline) where T : Timeline;
         void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> createEntity);
     }
 
-    /// <summary>The host's registry of timeline types and of the entity factories of each type.</summary>
-    public class TimelineTypeRegistry : ITimelineTypeRegistry
+    /// <summary>The host's registry of timeline types and of the timeline and entity factories of each type.</summary>
+    public class TimelineTypeRegistry : ITimelineTypeRegistry, Common.Core.ITimelineFactory, ITimelineEntityFactory
     {
         public readonly List<TimelineType> TimelineTypes = new List<TimelineType>();
+        public readonly Dictionary<string, Func<Timeline>> TimelineFactories = new Dictionary<string, Func<Timeline>>();
         public readonly List<KeyValuePair<string, Func<object>>> EntityFactories = new List<KeyValuePair<string, Func<object>>>();
 
         public void RegisterTimeline(TimelineType timelineType)
         {
             TimelineTypes.Add(timelineType);
+        }
+
+        public void RegisterTimelineFactory<T>(string timelineTypeName, Func<T> createTimeline) where T : Timeline
+        {
+            TimelineFactories[timelineTypeName] = createTimeline;
+        }
+
+        /// <summary>A timeline of the type from its registered factory; a type without one gets a plain timeline.</summary>
+        public Timeline Create(string timelineTypeName, string genericTimelineTypeName)
+        {
+            Func<Timeline> createTimeline;
+            if (TimelineFactories.TryGetValue(timelineTypeName, out createTimeline))
+            {
+                return createTimeline();
+            }
+            var timelineType = GetTimelineType(timelineTypeName);
+            return new Timeline(timelineType, timelineTypeName, genericTimelineTypeName, t => timelineType == null ? null : timelineType.GetDefaultDisplayName());
+        }
+
+        /// <summary>An entity of the timeline's type, else of its generic type.</summary>
+        public T Create<T>(Timeline timeline)
+        {
+            var entity = CreateEntity<T>(timeline.TypeName);
+            return entity != null ? entity : CreateEntity<T>(timeline.GenericTypeName);
         }
 
         public void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> createEntity)
@@ -205,6 +239,11 @@ namespace Oblatix.CyveTor.Plugins.Activities
             set { _displayName = value; }
         }
 
+        public string SourceId { get; set; }
+        public DateTime StartTime { get; set; }
+        public DateTime EndTime { get; set; }
+        public bool IsActive { get; set; }
+        public string AdditionalData { get; set; }
         public Group Group { get; set; }
         public GroupList GroupList { get; set; }
     }

@@ -2,12 +2,15 @@
 // the local database's Server table, their cache, and the web client that fetches a server's
 // tag-combination list over HTTP: GET {Url}/TagCombinationList, answered with JSON
 // {"TagCombinations": ["Client A, Project X", ...]}; the cache timestamp is sent as the ETag to
-// match (If-None-Match), and a server with nothing new (304) gives no response.
+// match (If-None-Match), and a server with nothing new (304) gives no response. Also the encryptor of
+// stored passwords.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json;
 using Oblatix.CyveTor.Common.DataAccess;
 using Oblatix.CyveTor.Common.Servers.Repositories;
@@ -78,6 +81,56 @@ namespace Oblatix.CyveTor.Common.Servers
 
 namespace Oblatix.CyveTor.Common.Servers.Repositories
 {
+    public interface IPasswordEncryptor
+    {
+        string Encrypt(string plainText);
+        string Decrypt(string encryptedText);
+        string DecryptOrNull(string encryptedText);
+    }
+
+    /// <summary>Encrypts stored passwords with AES under a key of this user, as Base64 of the IV and the cipher text.</summary>
+    public class PasswordEncryptor : IPasswordEncryptor
+    {
+        private static readonly byte[] Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("CyveTor/" + Environment.UserName));
+
+        public string Encrypt(string plainText)
+        {
+            using (var aes = Aes.Create())
+            using (var encryptor = aes.CreateEncryptor(Key, aes.IV))
+            {
+                var plain = Encoding.UTF8.GetBytes(plainText);
+                return Convert.ToBase64String(aes.IV.Concat(encryptor.TransformFinalBlock(plain, 0, plain.Length)).ToArray());
+            }
+        }
+
+        public string Decrypt(string encryptedText)
+        {
+            var data = Convert.FromBase64String(encryptedText);
+            using (var aes = Aes.Create())
+            using (var decryptor = aes.CreateDecryptor(Key, data.Take(16).ToArray()))
+            {
+                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
+            }
+        }
+
+        /// <summary>The password, or null when the text is not one that this user encrypted.</summary>
+        public string DecryptOrNull(string encryptedText)
+        {
+            try
+            {
+                return Decrypt(encryptedText);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+            catch (CryptographicException)
+            {
+                return null;
+            }
+        }
+    }
+
     public interface IServerRepository
     {
         IEnumerable<Server> GetAll();

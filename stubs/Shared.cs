@@ -1,11 +1,13 @@
 // Stand-in for the CyveTor client's shared helpers (Oblatix.CyveTor.Shared.*): file access with
 // retries, the application log (written to standard error), dictionary helpers and the parsing of
-// tag combinations; and Microsoft.Bcl.Async's TaskEx.
+// tag combinations, XML and JSON serialization, the handler of failed tasks; and Microsoft.Bcl.Async's TaskEx.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace Oblatix.CyveTor.Shared.Helpers
 {
@@ -139,6 +141,44 @@ namespace System.Threading.Tasks
         public static Task<TResult> FromResult<TResult>(TResult result)
         {
             return Task.FromResult(result);
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Shared
+{
+    public static class AsyncExceptionHandler
+    {
+        /// <summary>Logs the exception of a task; the caller decides whether it goes on.</summary>
+        public static void Handle(Exception exception)
+        {
+            Logging.ApplicationLog.WriteError(exception);
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Shared.Xml
+{
+    public class MemoryXmlSerializer<T>
+    {
+        private readonly XmlSerializer _serializer = new XmlSerializer(typeof(T));
+
+        public T Deserialize(string xml)
+        {
+            return (T)_serializer.Deserialize(new StringReader(xml));
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Shared.Json
+{
+    public static class JsonSettings
+    {
+        private static readonly JsonSerializerSettings DefaultSettings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
+
+        public static JsonSerializerSettings Default
+        {
+            get { return DefaultSettings; }
         }
     }
 }

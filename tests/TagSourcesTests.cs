@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Common.ActivityTimelines.Activities;
@@ -92,7 +91,15 @@ namespace Backend.Tests
         [Fact]
         public void ServerTagsFollowTheServersAndFillTheCacheFromEachServer()
         {
-            using (var server = new TagServer("[\"Client A, project X, client a\", \"Project x\"]"))
+            var ifNoneMatch = new List<string>();
+            using (var server = new LoopbackServer(context =>
+            {
+                var etag = context.Request.Headers["If-None-Match"];
+                ifNoneMatch.Add(etag);
+                context.Response.Headers["ETag"] = "\"v1\"";
+                return etag == "\"v1\"" ? null : context.Request.Url.AbsolutePath == "/TagCombinationList"
+                    ? "{\"TagCombinations\": [\"Client A, project X, client a\", \"Project x\"]}" : "";
+            }))
             {
                 var database = NewDatabase();
                 database.Execute("insert into Server (Url, SyncTagsFromServer, ApproveServerTagsType) values (@p0, 1, 1), ('http://127.0.0.1:9', 1, 0), ('http://127.0.0.1:8', 0, 0)", server.Url);
@@ -110,7 +117,7 @@ namespace Backend.Tests
                 using (var restarted = new CyveTor.ExampleHost.PluginHost(DataFolder))
                 {
                     Assert.Contains(server.Url + " (CyveTor.TagSource.ServerTags), approved, timestamp \"v1\"\n  Client A", restarted.Execute("tags"));
-                    Assert.Equal(new[] { null, "\"v1\"" }, server.IfNoneMatch);
+                    Assert.Equal(new[] { null, "\"v1\"" }, ifNoneMatch);
 
                     restarted.Database.Execute("update Server set ApproveServerTagsType = 0 where ServerId = 1; delete from Server where ServerId = 2");
                     restarted.EventHub.Publish(new ServerUpdateCommitedEvent());
@@ -119,47 +126,6 @@ namespace Backend.Tests
                     Assert.Equal(2, instance.Id);
                     Assert.False(instance.IsApprovedTagSource);
                 }
-            }
-        }
-
-        /// <summary>A CyveTor server on loopback that serves its tag-combination list with the ETag "v1".</summary>
-        private class TagServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            public readonly List<string> IfNoneMatch = new List<string>();
-
-            public TagServer(string tagCombinations)
-            {
-                var port = new Random().Next(20000, 60000);
-                Url = "http://127.0.0.1:" + port;
-                _listener.Prefixes.Add(Url + "/");
-                _listener.Start();
-                new Thread(() =>
-                {
-                    while (_listener.IsListening)
-                    {
-                        var context = _listener.GetContext();
-                        var etag = context.Request.Headers["If-None-Match"];
-                        IfNoneMatch.Add(etag);
-                        context.Response.StatusCode = etag == "\"v1\"" ? 304 : context.Request.Url.AbsolutePath == "/TagCombinationList" ? 200 : 404;
-                        context.Response.Headers["ETag"] = "\"v1\"";
-                        if (context.Response.StatusCode == 200)
-                        {
-                            using (var writer = new StreamWriter(context.Response.OutputStream))
-                            {
-                                writer.Write("{\"TagCombinations\": " + tagCombinations + "}");
-                            }
-                        }
-                        context.Response.Close();
-                    }
-                }) { IsBackground = true }.Start();
-            }
-
-            public string Url { get; private set; }
-
-            public void Dispose()
-            {
-                _listener.Close();
             }
         }
     }

@@ -11,6 +11,7 @@ using Oblatix.CyveTor.Client.Plugins.AutoTagType.AutoTagsEditorShell;
 using Oblatix.CyveTor.Client.Plugins.AutoTagType.Dto;
 using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
+using Oblatix.CyveTor.Common.Core;
 using Oblatix.CyveTor.Common.DataAccess;
 using Oblatix.CyveTor.Common.Infrastructure.UnitOfWork;
 using Oblatix.CyveTor.Common.ObjectBuilding;
@@ -30,7 +31,7 @@ using TagPlugins.LocalTagRepository;
 namespace CyveTor.ExampleHost
 {
     /// <summary>The host's part: the stand-in services over a data folder, the plug-ins built into them, and the commands.</summary>
-    public class PluginHost : IDisposable
+    public partial class PluginHost : IDisposable
     {
         private const string HostAssemblyName = "Oblatix.CyveTor.Client";
 
@@ -42,6 +43,7 @@ namespace CyveTor.ExampleHost
         public readonly TimelineCache TimelineCache = new TimelineCache();
         public readonly EventHub EventHub = new EventHub();
         public readonly LocalDatabase Database;
+        public readonly TimelineRepository Timelines;
         public readonly TagSourceCache TagSourceCache;
         public readonly TagSourceService TagSources;
         public readonly List<object> Plugins = new List<object>();
@@ -70,7 +72,11 @@ namespace CyveTor.ExampleHost
             Services.RegisterInstance<IDbCommandFactory>(Database);
             Services.RegisterInstance<IDbConnectionPool>(Database);
             Services.RegisterInstance<Func<IUnitOfWork>>(Database.BeginUnitOfWork);
-            Services.RegisterInstance<ITimelineRepository>(Services.Build<TimelineRepository>());
+            Services.RegisterInstance<ITimelineFactory>(TimelineTypes);
+            Services.RegisterInstance<ITimelineEntityFactory>(TimelineTypes);
+            Services.RegisterInstance<IPasswordEncryptor>(new PasswordEncryptor());
+            Timelines = Services.Build<TimelineRepository>();
+            Services.RegisterInstance<ITimelineRepository>(Timelines);
             Services.RegisterInstance<IGroupListRepository>(Services.Build<GroupListRepository>());
             Services.RegisterInstance<IServerRepository>(Services.Build<ServerRepository>());
             Services.RegisterInstance(Services.Build<ServerCache>());
@@ -157,6 +163,19 @@ namespace CyveTor.ExampleHost
                         break;
                     case "tags":
                         RefreshTags(output);
+                        break;
+                    case "add":
+                    case "edit":
+                        RunTimelineWizard(words, output);
+                        break;
+                    case "day":
+                        LoadDay(words, output);
+                        break;
+                    case "updates":
+                        GetUpdates(words, output);
+                        break;
+                    case "search":
+                        Search(words, output);
                         break;
                     default:
                         output.AppendLine("Unknown command: " + words[0]);

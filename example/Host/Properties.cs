@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Globalization;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -10,22 +12,40 @@ namespace CyveTor.ExampleHost
     /// <summary>What a view would do with a view model: set its properties, show them, let its timers run.</summary>
     public static class Properties
     {
-        /// <summary>Sets a property from NAME=VALUE, where \n in the value stands for a line break.</summary>
+        /// <summary>Sets a property from NAME=VALUE, where \n in the value stands for a line break and NAME may be a path
+        /// through properties and list items, as in CalendarList[0].IsChecked.</summary>
         public static void Set(object target, string assignment)
         {
             var equals = assignment.IndexOf('=');
-            var property = target.GetType().GetProperty(assignment.Substring(0, equals));
+            var path = assignment.Substring(0, equals).Split('.');
+            foreach (var step in path.Take(path.Length - 1))
+            {
+                var bracket = step.IndexOf('[');
+                target = target.GetType().GetProperty(bracket < 0 ? step : step.Substring(0, bracket)).GetValue(target);
+                if (bracket >= 0)
+                {
+                    target = ((IList)target)[int.Parse(step.Substring(bracket + 1, step.Length - bracket - 2), CultureInfo.InvariantCulture)];
+                }
+            }
+            var property = target.GetType().GetProperty(path.Last());
             var value = assignment.Substring(equals + 1).Replace("\\n", Environment.NewLine);
             property.SetValue(target, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(value));
         }
 
-        /// <summary>Prints the properties that the view model's own class declares, line breaks as \n.</summary>
-        public static void Print(object viewModel, StringBuilder output)
+        /// <summary>Prints the properties that the view model's own class declares (those that pass the filter), line breaks as \n,
+        /// an error as its innermost message.</summary>
+        public static void Print(object viewModel, StringBuilder output, Func<string, bool> filter = null)
         {
             foreach (var property in viewModel.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
+                if (filter != null && !filter(property.Name))
+                {
+                    continue;
+                }
                 var value = property.GetValue(viewModel);
-                output.AppendLine(property.Name + "=" + (value == null ? "" : value.ToString().Replace(Environment.NewLine, "\\n")));
+                var error = value as Exception;
+                output.AppendLine(property.Name + "=" + (value == null ? "" : error != null ? error.GetBaseException().Message
+                    : value.ToString().Replace(Environment.NewLine, "\\n")));
             }
         }
 
