@@ -32,6 +32,12 @@ namespace Oblatix.CyveTor.Common
             return (int)(dateTime.Date.Ticks / TimeSpan.TicksPerDay);
         }
 
+        /// <summary>The day of the last moment before the time: the last day of a range that ends there.</summary>
+        public static int AsEndDate(this DateTime dateTime)
+        {
+            return dateTime.AddTicks(-1).AsStartDate();
+        }
+
         public static DateTime AsStartDateTime(int date)
         {
             return new DateTime(date * TimeSpan.TicksPerDay);

@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Data.SqlServerCe;
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
 using Oblatix.CyveTor.Common.Infrastructure.UnitOfWork;
@@ -34,6 +36,43 @@ namespace Oblatix.CyveTor.Shared.Database
             parameter.Value = value ?? DBNull.Value;
             parameter.Direction = direction;
             command.Parameters.Add(parameter);
+        }
+
+        /// <summary>The records of the command's reader, one after another.</summary>
+        public static IEnumerable<IDataRecord> Enumerate(this IDbCommand command)
+        {
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    yield return reader;
+                }
+            }
+        }
+    }
+
+    public static class DbConnectionExtensions
+    {
+        public static T ExecuteScalar<T>(this IDbConnection connection, string sql, params KeyValuePair<string, object>[] parameters)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = sql;
+                foreach (var parameter in parameters)
+                {
+                    command.AddParameter(parameter.Key, parameter.Value, ParameterDirection.Input);
+                }
+                return (T)Convert.ChangeType(command.ExecuteScalar(), typeof(T), CultureInfo.InvariantCulture);
+            }
+        }
+    }
+
+    public static class SqlCeDatabaseHelper
+    {
+        /// <summary>The database version: SQLite's PRAGMA user_version.</summary>
+        public static int GetCurrentDatabaseVersion(SqlCeConnection connection)
+        {
+            return connection.ExecuteScalar<int>("pragma user_version");
         }
     }
 }
@@ -72,14 +111,49 @@ namespace Oblatix.CyveTor.Common.DataAccess
         public T3 Entity3 { get; set; }
     }
 
-    /// <summary>How the gateway reads a value of a row.</summary>
+    /// <summary>How the gateway reads a row: a value from the column at the index, or a row object (Db*) whose properties take
+    /// the columns of their names.</summary>
     public class GatewayConfiguration
     {
-        /// <summary>Reads the column at the index as T; NULL gives T's default.</summary>
         public Func<IDataReader, int, T> GetRead<T>()
         {
             var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            return (reader, index) => reader.IsDBNull(index) ? default(T) : (T)Convert.ChangeType(reader.GetValue(index), type);
+            if (type.IsPrimitive || type == typeof(string) || type == typeof(DateTime))
+            {
+                return (reader, index) => reader.IsDBNull(index) ? default(T) : (T)ReadValue(reader.GetValue(index), type);
+            }
+            return (reader, index) =>
+            {
+                var row = Activator.CreateInstance<T>();
+                for (var i = index; i < reader.FieldCount; i++)
+                {
+                    var property = type.GetProperty(reader.GetName(i));
+                    if (property != null && !reader.IsDBNull(i))
+                    {
+                        property.SetValue(row, ReadValue(reader.GetValue(i), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
+                    }
+                }
+                return row;
+            };
+        }
+
+        private static object ReadValue(object value, Type type)
+        {
+            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+    }
+
+    public interface IDatabaseManager
+    {
+        string CreateConnectionString(string path, string password);
+    }
+
+    /// <summary>Connection strings of existing database files; SQLite has no password of its own, so it is handed on as is.</summary>
+    public class DatabaseManager : IDatabaseManager
+    {
+        public string CreateConnectionString(string path, string password)
+        {
+            return new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWrite, Password = password }.ToString();
         }
     }
 
@@ -140,7 +214,7 @@ namespace Oblatix.CyveTor.Common.DataAccess
             {
                 return _currentUnitOfWork.Connection;
             }
-            var connection = new SqliteConnection(_connectionString);
+            var connection = new SqlCeConnection(_connectionString);
             connection.Open();
             return connection;
         }
@@ -190,6 +264,13 @@ namespace Oblatix.CyveTor.Common.DataAccess
                 .ToList());
         }
 
+        /// <summary>The rows of a command, read by the gateway's configuration.</summary>
+        public List<T> Read<T>(IDbCommand command)
+        {
+            var read = _configuration.GetRead<T>();
+            return Execute(command, c => QueryRows(c).Select(r => read(r, 0)).ToList());
+        }
+
         private static IEnumerable<IDataReader> QueryRows(IDbCommand command)
         {
             using (var reader = command.ExecuteReader())
@@ -215,13 +296,13 @@ namespace Oblatix.CyveTor.Common.DataAccess
             {
                 Database = database;
                 _outer = outer;
-                Connection = new SqliteConnection(database._connectionString);
+                Connection = new SqlCeConnection(database._connectionString);
                 Connection.Open();
                 Transaction = Connection.BeginTransaction();
             }
 
             public LocalDatabase Database { get; private set; }
-            public SqliteConnection Connection { get; private set; }
+            public SqlCeConnection Connection { get; private set; }
             public SqliteTransaction Transaction { get; private set; }
 
             public void Complete()
@@ -250,12 +331,12 @@ namespace Oblatix.CyveTor.Common.ActivityTimelines.Timelines
     public class TimelineRepository : ITimelineRepository
     {
         private readonly DataAccess.LocalDatabase _database;
-        private readonly TimelineTypeRegistry _timelineTypeRegistry;
+        private readonly TimelineRepositoryEntityTranslator _translator;
 
-        public TimelineRepository(DataAccess.LocalDatabase database, TimelineTypeRegistry timelineTypeRegistry)
+        public TimelineRepository(DataAccess.LocalDatabase database, TimelineRepositoryEntityTranslator translator)
         {
             _database = database;
-            _timelineTypeRegistry = timelineTypeRegistry;
+            _translator = translator;
         }
 
         public Timeline GetLocalTimeline(string timelineTypeName)
@@ -266,18 +347,7 @@ namespace Oblatix.CyveTor.Common.ActivityTimelines.Timelines
         /// <summary>Every kept timeline, made again by the factory of its type.</summary>
         public IEnumerable<Timeline> GetAll()
         {
-            return _database.Query("select TimelineId, TypeName, GenericTypeName, SourceTypeName, DisplayName, SourceAddress, TextData, UpdateInterval from Timeline order by TimelineId")
-                .Select(row =>
-                {
-                    var timeline = _timelineTypeRegistry.Create((string)row[1], (string)row[2]);
-                    timeline.TimelineId = Convert.ToInt32(row[0]);
-                    timeline.SourceTypeName = (string)row[3];
-                    timeline.DisplayName = (string)row[4];
-                    timeline.SourceAddress = (string)row[5];
-                    timeline.TextData = (string)row[6];
-                    timeline.UpdateInterval = TimeSpan.FromSeconds(Convert.ToInt32(row[7] ?? 0));
-                    return timeline;
-                }).ToList();
+            return _database.Read<TimelineTable.DbTimeline>(_database.CreateCommand("select * from Timeline order by TimelineId")).Select(_translator.CreateTimeline).ToList();
         }
 
         /// <summary>Keeps a new timeline (giving it its id) or the changes of a kept one.</summary>
@@ -299,10 +369,6 @@ namespace Oblatix.CyveTor.Common.ActivityTimelines.Timelines
 
 namespace Oblatix.CyveTor.Plugins.GroupLists
 {
-    public class GroupListQuery
-    {
-    }
-
     public interface IGroupListRepository
     {
         IEnumerable<GroupList> Get(GroupListQuery query);

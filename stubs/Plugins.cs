@@ -239,6 +239,7 @@ namespace Oblatix.CyveTor.Plugins.Activities
             set { _displayName = value; }
         }
 
+        public int ActivityId { get; set; }
         public string SourceId { get; set; }
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
@@ -272,8 +273,11 @@ namespace Oblatix.CyveTor.Plugins.Groups
         }
 
         public int GroupId { get; set; }
+        public string SourceId { get; set; }
         public string Key { get; set; }
         public bool KeyHashStored { get; set; }
+        public int Color { get; set; }
+        public Folders.Folder Folder { get; set; }
     }
 
     public interface IGroupRepository
@@ -308,6 +312,8 @@ namespace Oblatix.CyveTor.Plugins.Folders
             set { _displayName = value; }
         }
 
+        public int FolderId { get; set; }
+        public string SourceId { get; set; }
         public string Key { get; set; }
         public bool KeyHashStored { get; set; }
     }

@@ -182,3 +182,17 @@ namespace Oblatix.CyveTor.Shared.Json
         }
     }
 }
+
+namespace Oblatix.CyveTor.Shared
+{
+    public static class DictionaryExtensions
+    {
+        public static void AddRange<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IEnumerable<KeyValuePair<TKey, TValue>> items)
+        {
+            foreach (var item in items)
+            {
+                dictionary[item.Key] = item.Value;
+            }
+        }
+    }
+}

@@ -9,10 +9,17 @@ using Oblatix.CyveTor.Client.Main.Plugins;
 using Oblatix.CyveTor.Client.Plugins;
 using Oblatix.CyveTor.Client.Plugins.AutoTagType.AutoTagsEditorShell;
 using Oblatix.CyveTor.Client.Plugins.AutoTagType.Dto;
+using Oblatix.CyveTor.Client.Views;
 using Oblatix.CyveTor.Common;
+using Oblatix.CyveTor.Common.ActivityTimelines.Activities;
+using Oblatix.CyveTor.Common.ActivityTimelines.DeletedEntities;
+using Oblatix.CyveTor.Common.ActivityTimelines.Folders;
+using Oblatix.CyveTor.Common.ActivityTimelines.GroupLists;
+using Oblatix.CyveTor.Common.ActivityTimelines.Groups;
 using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
 using Oblatix.CyveTor.Common.Core;
 using Oblatix.CyveTor.Common.DataAccess;
+using Oblatix.CyveTor.Common.DocumentDb;
 using Oblatix.CyveTor.Common.Infrastructure.UnitOfWork;
 using Oblatix.CyveTor.Common.ObjectBuilding;
 using Oblatix.CyveTor.Common.Servers;
@@ -75,6 +82,15 @@ namespace CyveTor.ExampleHost
             Services.RegisterInstance<ITimelineFactory>(TimelineTypes);
             Services.RegisterInstance<ITimelineEntityFactory>(TimelineTypes);
             Services.RegisterInstance<IPasswordEncryptor>(new PasswordEncryptor());
+            Services.RegisterInstance<IDatabaseManager>(new DatabaseManager());
+            var selectCommands = Services.Build<SqlSelectCommands>();
+            Services.RegisterInstance<IDbActivityCommands>(selectCommands);
+            Services.RegisterInstance<IDbGroupCommands>(selectCommands);
+            Services.RegisterInstance<IDbGroupListCommands>(selectCommands);
+            Services.RegisterInstance<IDbFolderCommands>(selectCommands);
+            Services.RegisterInstance<IDbDeletedEntityCommands>(selectCommands);
+            Services.RegisterInstance<IDbTimelineCommands>(selectCommands);
+            Services.RegisterInstance<IDbDocumentCommands>(selectCommands);
             Timelines = Services.Build<TimelineRepository>();
             Services.RegisterInstance<ITimelineRepository>(Timelines);
             Services.RegisterInstance<IGroupListRepository>(Services.Build<GroupListRepository>());
@@ -210,13 +226,18 @@ namespace CyveTor.ExampleHost
             }
             foreach (var sourceType in SourceTypes.SourceTypes.Values)
             {
-                output.AppendLine(string.Format("Source type {0} \"{1}\" order {2}{3}{4}", sourceType.Name, sourceType.GetDisplayName(), sourceType.Order,
+                output.AppendLine(string.Format("Source type {0} \"{1}\" order {2}{3}{4}{5}", sourceType.Name, sourceType.GetDisplayName(), sourceType.Order,
+                    sourceType.HelpTopic == WebTopicId.None ? "" : ", help " + sourceType.HelpTopic,
                     sourceType.Icon32Path == null ? "" : ", icon " + sourceType.Icon32Path,
                     sourceType.GetDescription == null ? "" : ", description \"" + sourceType.GetDescription() + "\""));
             }
             ListByName(output, "Day-view loader", SourceTypes.DayViewLoaders);
             ListByName(output, "Day-view updater", SourceTypes.DayViewUpdaters);
             ListByName(output, "Activity fetcher", SourceTypes.ActivityFetchers);
+            foreach (var wizard in SourceTypes.AddTimelineViewModelFactories)
+            {
+                output.AppendLine(string.Format("Add-timeline wizard {0}: {1}", wizard.Key, wizard.Value().GetType().Name));
+            }
             foreach (var command in DayView.Commands)
             {
                 output.AppendLine(string.Format("Day command {0} at {1} order {2}", command.Item1.Name, command.Item2,

@@ -43,6 +43,18 @@ namespace CyveTor.ExampleHost
                     continue;
                 }
                 var value = property.GetValue(viewModel);
+                var items = value as IList;
+                if (items != null && !(value is string))
+                {
+                    output.AppendLine(property.Name + "=" + items.Count + " items");
+                    for (var i = 0; i < items.Count; i++)
+                    {
+                        var item = items[i];
+                        output.AppendLine(string.Format("{0}[{1}]: {2}", property.Name, i, item is string ? item
+                            : string.Join("; ", item.GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(item)))));
+                    }
+                    continue;
+                }
                 var error = value as Exception;
                 output.AppendLine(property.Name + "=" + (value == null ? "" : error != null ? error.GetBaseException().Message
                     : value.ToString().Replace(Environment.NewLine, "\\n")));

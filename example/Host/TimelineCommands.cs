@@ -63,7 +63,11 @@ namespace CyveTor.ExampleHost
                     continue;
                 }
                 command.Execute(null);
-                output.AppendLine("Ran " + word.Substring(1) + ":");
+                output.AppendLine("Ran " + word.Substring(1));
+            }
+            if (words.Count > 2)
+            {
+                output.AppendLine("Then:");
                 Properties.Print(viewModel, output);
             }
             if (viewModel.CanMoveToNextPage() && kept.Count > 0)
