@@ -94,35 +94,23 @@ namespace CyveTor.ExampleHost
         private void LoadDay(IList<string> words, StringBuilder output)
         {
             var date = ParseDate(words[1]);
-            foreach (var sourceTimelines in Timelines.GetAll().GroupBy(t => t.SourceTypeName))
+            ForEachSource(SourceTypes.DayViewLoaders, "day-view loader", output, (sourceTimelines, loader) =>
             {
-                IDayViewLoader loader;
-                if (!SourceTypes.DayViewLoaders.TryGetValue(sourceTimelines.Key, out loader))
-                {
-                    ReportMissing(sourceTimelines, "day-view loader", output);
-                    continue;
-                }
                 var timelines = sourceTimelines.ToDictionary(t => t, t => (object)null);
                 WaitForReplies(timelines.Keys, output, replies => loader.BeginLoad(timelines, date, date.AddDays(1), (r, e) => replies.Receive(r, e, DescribeLoad)));
-            }
+            });
         }
 
         /// <summary>updates DATE: every kept timeline through the day-view updater of its source type, after the timestamps of the last load.</summary>
         private void GetUpdates(IList<string> words, StringBuilder output)
         {
             var date = ParseDate(words[1]);
-            foreach (var sourceTimelines in Timelines.GetAll().GroupBy(t => t.SourceTypeName))
+            ForEachSource(SourceTypes.DayViewUpdaters, "day-view updater", output, (sourceTimelines, updater) =>
             {
-                IDayViewUpdater updater;
-                if (!SourceTypes.DayViewUpdaters.TryGetValue(sourceTimelines.Key, out updater))
-                {
-                    ReportMissing(sourceTimelines, "day-view updater", output);
-                    continue;
-                }
                 var timelines = sourceTimelines.ToDictionary(t => t, t => _timestamps.GetValueOrDefault(t.TimelineId));
                 WaitForReplies(timelines.Keys, output, replies => updater.BeginGetUpdates(timelines, date, date.AddDays(1),
                     (r, e) => replies.Receive(r, e, DescribeUpdate), (r, e) => replies.Receive(r, e, DescribeLoad)));
-            }
+            });
         }
 
         /// <summary>search FROM TO [QUERY [data]]: the activities of every kept timeline through the activity fetcher of its source type.</summary>
@@ -132,14 +120,8 @@ namespace CyveTor.ExampleHost
             var toDate = ParseDate(words[2]).AsStartDate();
             var query = words.Count > 3 ? words[3] : null;
             var matchAdditionalData = words.Count > 4 && words[4] == "data";
-            foreach (var sourceTimelines in Timelines.GetAll().GroupBy(t => t.SourceTypeName))
+            ForEachSource(SourceTypes.ActivityFetchers, "activity fetcher", output, (sourceTimelines, fetcher) =>
             {
-                Oblatix.CyveTor.Client.Plugins.IActivityFetcher fetcher;
-                if (!SourceTypes.ActivityFetchers.TryGetValue(sourceTimelines.Key, out fetcher))
-                {
-                    ReportMissing(sourceTimelines, "activity fetcher", output);
-                    continue;
-                }
                 try
                 {
                     var activities = fetcher.Enumerate(sourceTimelines.ToArray(), fromDate, toDate, query, matchAdditionalData).ToList();
@@ -153,7 +135,7 @@ namespace CyveTor.ExampleHost
                 {
                     output.AppendLine(string.Format("Source {0}: error: {1}", sourceTimelines.Key, e.GetBaseException().Message));
                 }
-            }
+            });
         }
 
         private static DateTime ParseDate(string date)
@@ -161,11 +143,21 @@ namespace CyveTor.ExampleHost
             return DateTime.ParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
-        private static void ReportMissing(IEnumerable<Timeline> timelines, string what, StringBuilder output)
+        /// <summary>Runs the kept timelines of each source type through what is registered for it; says so where nothing is.</summary>
+        private void ForEachSource<T>(Dictionary<string, T> registered, string what, StringBuilder output, Action<IGrouping<string, Timeline>, T> run)
         {
-            foreach (var timeline in timelines)
+            foreach (var sourceTimelines in Timelines.GetAll().GroupBy(t => t.SourceTypeName))
             {
-                output.AppendLine(string.Format("{0}: source {1} has no {2}", Describe(timeline), timeline.SourceTypeName, what));
+                T handler;
+                if (registered.TryGetValue(sourceTimelines.Key, out handler))
+                {
+                    run(sourceTimelines, handler);
+                    continue;
+                }
+                foreach (var timeline in sourceTimelines)
+                {
+                    output.AppendLine(string.Format("{0}: source {1} has no {2}", Describe(timeline), timeline.SourceTypeName, what));
+                }
             }
         }
 
