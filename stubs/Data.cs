@@ -11,6 +11,7 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Oblatix.CyveTor.Common.ActivityTimelines.Timelines;
 using Oblatix.CyveTor.Common.Infrastructure.UnitOfWork;
+using Oblatix.CyveTor.Shared.Database;
 using Oblatix.CyveTor.Plugins.GroupLists;
 using Oblatix.CyveTor.Plugins.Groups;
 using Oblatix.CyveTor.Plugins.Timelines;
@@ -39,7 +40,7 @@ namespace Oblatix.CyveTor.Shared.Database
         }
 
         /// <summary>The records of the command's reader, one after another.</summary>
-        public static IEnumerable<IDataRecord> Enumerate(this IDbCommand command)
+        public static IEnumerable<IDataReader> Enumerate(this IDbCommand command)
         {
             using (var reader = command.ExecuteReader())
             {
@@ -189,7 +190,7 @@ namespace Oblatix.CyveTor.Common.DataAccess
         {
             using (var command = CreateCommand(sql, parameters))
             {
-                return Execute(command, c => QueryRows(c).Select(r =>
+                return Execute(command, c => c.Enumerate().Select(r =>
                 {
                     var values = new object[r.FieldCount];
                     r.GetValues(values);
@@ -259,7 +260,7 @@ namespace Oblatix.CyveTor.Common.DataAccess
             var read1 = _configuration.GetRead<T1>();
             var read2 = _configuration.GetRead<T2>();
             var read3 = _configuration.GetRead<T3>();
-            return Execute(command, c => QueryRows(c)
+            return Execute(command, c => c.Enumerate()
                 .Select(r => new DbEntityRow<T1, T2, T3> { Entity1 = read1(r, 0), Entity2 = read2(r, 1), Entity3 = read3(r, 2) })
                 .ToList());
         }
@@ -268,18 +269,7 @@ namespace Oblatix.CyveTor.Common.DataAccess
         public List<T> Read<T>(IDbCommand command)
         {
             var read = _configuration.GetRead<T>();
-            return Execute(command, c => QueryRows(c).Select(r => read(r, 0)).ToList());
-        }
-
-        private static IEnumerable<IDataReader> QueryRows(IDbCommand command)
-        {
-            using (var reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    yield return reader;
-                }
-            }
+            return Execute(command, c => c.Enumerate().Select(r => read(r, 0)).ToList());
         }
 
         /// <summary>Begins a unit of work: this thread's commands run in one transaction until it is completed or disposed.</summary>
