@@ -42,6 +42,17 @@ namespace Oblatix.CyveTor.Common
         {
             return new DateTime(date * TimeSpan.TicksPerDay);
         }
+
+        // The stand-in's days start at midnight (no day shift), so shifted and unshifted times are the same.
+        public static int FromUnshiftedDateTime(DateTime dateTime)
+        {
+            return dateTime.AsStartDate();
+        }
+
+        public static DateTime GetShiftedTime(DateTime dateTime)
+        {
+            return dateTime;
+        }
     }
 }
 
@@ -76,8 +87,20 @@ namespace Oblatix.CyveTor.Common.Plugins.Timelines.Generic
 
 namespace Oblatix.CyveTor.Common.Plugins.Timelines.Generic.GenericSingleGroup
 {
-    public class GenericSingleGroupActivity : Activity
+    public class GenericSingleGroupActivity : Activity, Core.Activities.ICanSetIsActive
     {
+        public void SetIsActive(bool isActive)
+        {
+            IsActive = isActive;
+        }
+    }
+}
+
+namespace Oblatix.CyveTor.Common.Core.Activities
+{
+    public interface ICanSetIsActive
+    {
+        void SetIsActive(bool isActive);
     }
 }
 

@@ -113,6 +113,13 @@ namespace Oblatix.CyveTor.Plugins.Timelines
         public bool IsDragDropSource { get; private set; }
         public bool ActivityCanHaveMultipleGroups { get; private set; }
         public bool IsEditable { get; private set; }
+        public bool AllowMultipleInstances { get; private set; }
+
+        public TimelineType WithAllowMultipleInstances(bool allowMultipleInstances = true)
+        {
+            AllowMultipleInstances = allowMultipleInstances;
+            return this;
+        }
 
         public TimelineType WithIsDragDropSource(bool isDragDropSource)
         {
@@ -153,6 +160,15 @@ namespace Oblatix.CyveTor.Plugins.Timelines
         public T Data
         {
             get { return _data; }
+        }
+
+        /// <summary>Sets a value of the data unless it is already so.</summary>
+        public void SetValue(Func<bool> isUnchanged, Action setValue)
+        {
+            if (!isUnchanged())
+            {
+                setValue();
+            }
         }
     }
 
@@ -243,7 +259,7 @@ namespace Oblatix.CyveTor.Plugins.Activities
         public string SourceId { get; set; }
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public string AdditionalData { get; set; }
         public Group Group { get; set; }
         public GroupList GroupList { get; set; }

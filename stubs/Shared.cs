@@ -1,6 +1,6 @@
 // Stand-in for the CyveTor client's shared helpers (Oblatix.CyveTor.Shared.*): file access with
 // retries, the application log (written to standard error), dictionary helpers and the parsing of
-// tag combinations, XML and JSON serialization, the handler of failed tasks; and Microsoft.Bcl.Async's TaskEx.
+// tag combinations, colours, the clock, work on the thread pool, XML and JSON serialization, the handler of failed tasks; and Microsoft.Bcl.Async's TaskEx.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,6 +67,42 @@ namespace Oblatix.CyveTor.Shared.Helpers
         {
             TValue value;
             return dictionary.TryGetValue(key, out value) ? value : default(TValue);
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static void Each<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+            {
+                action(item);
+            }
+        }
+    }
+
+    public static class ThreadHelper
+    {
+        public static void QueueUserWorkItem(Action action)
+        {
+            ThreadPool.QueueUserWorkItem(state => action());
+        }
+    }
+
+    public static class ColorHelper
+    {
+        /// <summary>A colour as the entities keep it: 0xRRGGBB.</summary>
+        public static int RgbValuesToColor(int r, int g, int b)
+        {
+            return (r << 16) | (g << 8) | b;
+        }
+    }
+
+    public static class Clock
+    {
+        public static DateTime Now()
+        {
+            return DateTime.Now;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Backend.Tests
         public void TheSixPluginsRegisterTheirTimelineTypesWithFlagsAndEntityFactories()
         {
             var registry = Host.TimelineTypes;
-            var flags = registry.TimelineTypes.ToDictionary(t => t.TypeName,
+            var flags = registry.TimelineTypes.Where(t => (string)t.Spec == "CommonPlugins.Core").ToDictionary(t => t.TypeName,
                 t => string.Join(",", t.IsDragDropSource, t.ActivityCanHaveMultipleGroups, t.IsEditable, t.GetDefaultDisplayName()));
 
             Assert.Equal("False,False,False,Applications", flags["CyveTor/Applications"]);

@@ -213,11 +213,12 @@ namespace CyveTor.ExampleHost
             }
             foreach (var timelineType in TimelineTypes.TimelineTypes)
             {
-                output.AppendLine(string.Format("Timeline type {0} \"{1}\" from {2}{3}{4}{5}", timelineType.TypeName,
+                output.AppendLine(string.Format("Timeline type {0} \"{1}\" from {2}{3}{4}{5}{6}", timelineType.TypeName,
                     timelineType.GetDefaultDisplayName(), timelineType.Spec,
                     timelineType.IsDragDropSource ? ", drag-drop source" : "",
                     timelineType.ActivityCanHaveMultipleGroups ? ", multiple groups" : "",
-                    timelineType.IsEditable ? ", editable" : ""));
+                    timelineType.IsEditable ? ", editable" : "",
+                    timelineType.AllowMultipleInstances ? ", multiple instances" : ""));
             }
             foreach (var factories in TimelineTypes.EntityFactories.GroupBy(f => f.Key))
             {

@@ -30,7 +30,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
 
                 var exchangeCalendar = exchangeCalendarTimeline.ExchangeCalendar;
-                var acitivities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ToDateTime(startDate), ToDateTime(endDate), _iPasswordEncryptor.Decrypt);
+                var acitivities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ToDateTime(startDate), ToDateTime(endDate + 1), _iPasswordEncryptor.Decrypt);
                 foreach (var activity in acitivities)
                 {
                     yield return activity;
@@ -40,7 +40,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private static DateTime ToDateTime(int date)
         {
-            return new DateTime(date / 10000, date / 100 % 100, date % 100);
+            return Oblatix.CyveTor.Common.DateTimeHelper.AsStartDateTime(date);
         }
     }
 }
