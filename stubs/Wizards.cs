@@ -183,3 +183,26 @@ namespace Oblatix.CyveTor.Common.Localization
         }
     }
 }
+
+// Namespaces of the client's controls, wizards and date-range views that the Outlook wizard's view
+// imports without using anything from them.
+namespace Oblatix.CyveTor.Client.Controls
+{
+    internal class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Oblatix.CyveTor.Client.Timelines.Wizards
+{
+    internal class NamespacePlaceholder
+    {
+    }
+}
+
+namespace Oblatix.CyveTor.Client.Views.DateRanges.DateRangesView
+{
+    internal class NamespacePlaceholder
+    {
+    }
+}

@@ -50,8 +50,7 @@ namespace CyveTor.ExampleHost
                     for (var i = 0; i < items.Count; i++)
                     {
                         var item = items[i];
-                        output.AppendLine(string.Format("{0}[{1}]: {2}", property.Name, i, item is string ? item
-                            : string.Join("; ", item.GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(item)))));
+                        output.AppendLine(string.Format("{0}[{1}]: {2}", property.Name, i, item is string ? item : DescribeItem(item, true)));
                     }
                     continue;
                 }
@@ -59,6 +58,17 @@ namespace CyveTor.ExampleHost
                 output.AppendLine(property.Name + "=" + (value == null ? "" : error != null ? error.GetBaseException().Message
                     : value.ToString().Replace(Environment.NewLine, "\\n")));
             }
+        }
+
+        /// <summary>A list item's properties; those of the item's own assembly's types with theirs in braces.</summary>
+        private static string DescribeItem(object item, bool expand)
+        {
+            return string.Join("; ", item.GetType().GetProperties().Select(p =>
+            {
+                var value = p.GetValue(item);
+                return p.Name + "=" + (expand && value != null && value.GetType().Assembly == item.GetType().Assembly && !value.GetType().IsEnum
+                    ? "{" + DescribeItem(value, false) + "}" : value);
+            }));
         }
 
         /// <summary>Runs this thread's dispatcher for a while, as a window's message loop would.</summary>
