@@ -105,6 +105,14 @@ namespace Oblatix.CyveTor.Client.Main.Views
         Ok,
         Cancel
     }
+
+    public static class ViewHelper
+    {
+        /// <summary>Shows the error in a message box over the window; here there is no window, and the example host prints the error.</summary>
+        public static void ShowError(object windowHost, Exception error)
+        {
+        }
+    }
 }
 
 namespace Oblatix.CyveTor.Common

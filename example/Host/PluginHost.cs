@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using Oblatix.CyveTor.Client;
 using Oblatix.CyveTor.Client.ActivityTimelines;
 using Oblatix.CyveTor.Client.Main.Plugins;
 using Oblatix.CyveTor.Client.Plugins;
@@ -54,12 +55,19 @@ namespace CyveTor.ExampleHost
         public readonly TagSourceCache TagSourceCache;
         public readonly TagSourceService TagSources;
         public readonly List<object> Plugins = new List<object>();
+        public readonly GoogleSignInService GoogleSignIn = new GoogleSignInService("cyvetor-example-host", Guid.NewGuid().ToString("N"));
         private readonly string _dataFolder;
 
         public PluginHost(string dataFolder)
         {
             _dataFolder = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(_dataFolder);
+            // Google's sign-in goes to its stand-in, and its page opens in this program as the browser.
+            Environment.SetEnvironmentVariable("CYVETOR_GOOGLE_CLIENT_ID", GoogleSignIn.ClientId);
+            Environment.SetEnvironmentVariable("CYVETOR_GOOGLE_CLIENT_SECRET", GoogleSignIn.ClientSecret);
+            Environment.SetEnvironmentVariable("CYVETOR_GOOGLE_AUTH_URI", GoogleSignIn.AuthorizationUrl);
+            Environment.SetEnvironmentVariable("CYVETOR_GOOGLE_TOKEN_URI", GoogleSignIn.TokenUrl);
+            Environment.SetEnvironmentVariable("BROWSER", new Uri(typeof(PluginHost).Assembly.CodeBase).LocalPath);
 
             Services.RegisterInstance<ITranslator>(new KeyTranslator());
             Services.RegisterInstance(new ApplicationSettings(Path.Combine(_dataFolder, "Settings")));
@@ -372,6 +380,7 @@ namespace CyveTor.ExampleHost
 
         public void Dispose()
         {
+            GoogleSignIn.Dispose();
             foreach (var disposable in Plugins.Concat(TagSources.GetTagSources().Select(t => t.TagSource)).OfType<IDisposable>())
             {
                 disposable.Dispose();

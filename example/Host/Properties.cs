@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace CyveTor.ExampleHost
@@ -79,6 +81,41 @@ namespace CyveTor.ExampleHost
             timer.Start();
             Dispatcher.PushFrame(frame);
             timer.Stop();
+        }
+    }
+
+    /// <summary>The wizard's thread, as a window's: runs the work that async methods hand back to it, and tells when
+    /// the async void methods that were started on it (a view model's handlers) have ended.</summary>
+    public class WizardThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+        private int _running;
+
+        public override void Post(SendOrPostCallback callback, object state)
+        {
+            _posted.Add(() => callback(state));
+        }
+
+        public override void OperationStarted()
+        {
+            Interlocked.Increment(ref _running);
+        }
+
+        public override void OperationCompleted()
+        {
+            Interlocked.Decrement(ref _running);
+            _posted.Add(() => { });
+        }
+
+        /// <summary>Runs the posted work until no async void method runs, or the time is up.</summary>
+        public void RunUntilIdle(TimeSpan timeout)
+        {
+            var end = DateTime.UtcNow + timeout;
+            Action action;
+            while (Volatile.Read(ref _running) > 0 && _posted.TryTake(out action, TimeSpan.FromTicks(Math.Max(0, (end - DateTime.UtcNow).Ticks))))
+            {
+                action();
+            }
         }
     }
 }

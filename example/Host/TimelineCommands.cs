@@ -47,7 +47,10 @@ namespace CyveTor.ExampleHost
             };
             var viewModel = createViewModel();
             viewModel.State = new TimelineEditorWizardState(editedTimeline, keep, keep);
+            var wizardThread = new WizardThread();
+            SynchronizationContext.SetSynchronizationContext(wizardThread);
             viewModel.OnViewLoaded(false);
+            wizardThread.RunUntilIdle(LoadTimeout);
             Properties.Print(viewModel, output);
             foreach (var word in words.Skip(2))
             {
@@ -63,6 +66,7 @@ namespace CyveTor.ExampleHost
                     continue;
                 }
                 command.Execute(null);
+                wizardThread.RunUntilIdle(LoadTimeout);
                 output.AppendLine("Ran " + word.Substring(1));
             }
             if (words.Count > 2)

@@ -226,8 +226,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				}
 				// new timeline
 				timeline = (GoogleCalendarTimeline)timelineFactory
-					.Create("ClientPlugins.Timelines.GoogleCalendar", "GoogleCalendar");
-				timeline.SourceTypeName = "ClientPlugins.Timelines.GoogleCalendar";
+					.Create(GoogleCalendarLoaderPlugin.TimelineTypeName, GoogleCalendarLoaderPlugin.TimelineTypeName);
+				timeline.SourceTypeName = GoogleCalendarLoaderPlugin.SourceTypeName;
 				timeline.TimelineKey = randomKey;
 				timeline.SourceAddress = "";
 			}

@@ -6,7 +6,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar {
     using Oblatix.CyveTor.Common.ObjectBuilding;
     using Oblatix.CyveTor.Common.Plugins.Timelines.Generic.GenericSingleGroup;
     using Oblatix.CyveTor.Common.ServiceProviders.Manager;
-    using Oblatix.CyveTor.Common.WebTopics;
+    using Oblatix.CyveTor.Common;
     using Oblatix.CyveTor.Plugins;
     using Oblatix.CyveTor.Plugins.Timelines;
     using Oblatix.CyveTor.Shared.Ioc;
