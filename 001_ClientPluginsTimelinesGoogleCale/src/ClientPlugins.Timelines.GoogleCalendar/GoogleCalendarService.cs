@@ -21,11 +21,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
         /// <summary>The settings of the sign-in: the client's registration with Google, and the addresses of Google's sign-in
         /// service and of the browser, which stay Google's and the system's unless the environment names others.</summary>
-        public const string ClientIdSetting = "CYVETOR_GOOGLE_CLIENT_ID";
-        public const string ClientSecretSetting = "CYVETOR_GOOGLE_CLIENT_SECRET";
-        public const string AuthorizationUrlSetting = "CYVETOR_GOOGLE_AUTH_URI";
-        public const string TokenUrlSetting = "CYVETOR_GOOGLE_TOKEN_URI";
-        public const string BrowserSetting = "BROWSER";
+        private const string ClientIdSetting = "CYVETOR_GOOGLE_CLIENT_ID";
+        private const string ClientSecretSetting = "CYVETOR_GOOGLE_CLIENT_SECRET";
+        private const string AuthorizationUrlSetting = "CYVETOR_GOOGLE_AUTH_URI";
+        private const string TokenUrlSetting = "CYVETOR_GOOGLE_TOKEN_URI";
+        private const string BrowserSetting = "BROWSER";
 
         private readonly IAuthorizationCodeFlow _flow;
 
