@@ -48,7 +48,7 @@ namespace Backend.Tests
 
             Assert.Contains("Timeline 2 \"Job\": 4 activities\n" +
                             "  2026-12-10 09:00 - 2026-12-10 10:00 \"Review (Room 1)\" group \"Work\", active, data \"Quarterly\"\n" +
-                            "  2026-12-10 00:00 - 2026-12-11 00:00 \"Holiday\" group \"Work\", active\n" +
+                            "  2026-12-10 00:00 - 2026-12-11 00:00 \"Holiday\" group \"Work\", inactive\n" +
                             "  2026-12-10 23:00 - 2026-12-11 00:00 \"Late\" group \"Work\", active\n" +
                             "  2026-12-10 08:00 - 2026-12-10 09:00 \"Standup\" group \"Work\", active\n", Host.Execute("day 2026-12-10"));
             var timeline = Host.Timelines.GetAll().Single(t => t.TimelineId == 2);

@@ -51,7 +51,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         activity.EndTime = to < e.EndTime ? to : e.EndTime;
                     }
 
-                    if (activity is ICanSetIsActive)
+                    if (e.IsAllDay == false && activity is ICanSetIsActive)
                     {
                         ((ICanSetIsActive)(activity)).SetIsActive(true);
                     }
