@@ -91,8 +91,7 @@ namespace Google.Apis.Calendar.v3
 
             public async Task<CalendarList> ExecuteAsync()
             {
-                var calendars = await _service.ReadCalendarsAsync();
-                return new CalendarList { Items = calendars.Select(c => new CalendarListEntry { Id = c.Id, Summary = c.Summary, BackgroundColor = c.BackgroundColor }).ToList() };
+                return new CalendarList { Items = (await _service.ReadCalendarsAsync()).ToList<CalendarListEntry>() };
             }
         }
     }
