@@ -11,10 +11,10 @@ namespace Backend.Tests
 
         /// <summary>Another database made with the host's schema: an Applications timeline (2) with two groups, one in a folder,
         /// a group list, and activities on 2026-12-10 (day 739959) and 2026-11-10.</summary>
-        private LocalDatabase NewOtherDatabase()
+        private LocalDatabase NewOtherDatabase(string fileName = "Other.db")
         {
             Directory.CreateDirectory(DataFolder);
-            _otherPath = Path.Combine(DataFolder, "Other.db");
+            _otherPath = Path.Combine(DataFolder, fileName);
             var database = new LocalDatabase(_otherPath);
             database.Execute("insert into Timeline (TypeName, SourceTypeName, DisplayName) values ('CyveTor/Applications', 'CyveTor/Local', 'Apps');" +
                 "insert into Folder (TimelineId, DisplayName) values (2, 'Office');" +
@@ -66,18 +66,37 @@ namespace Backend.Tests
         public void UpdatesReportWhatChangedAndWasDeletedSinceTheLastLoad()
         {
             var other = NewOtherDatabase();
-            AddAppsTimeline();
+            Assert.Contains("Added timeline 3 CyveTor/Applications \"Apps\"", Host.Execute("add CyveTor/CyveTorDatabase Path=" + _otherPath + " Timelines[0].IsChecked=true Timelines[1].IsChecked=true"));
             Host.Execute("day 2026-12-10");
 
             other.Execute("update Activity set DisplayName = 'report-final.docx' where ActivityId = 1; delete from Activity where ActivityId = 2;" +
                           "update [Group] set DisplayName = 'MS Word' where GroupId = 1; insert into Folder (TimelineId, DisplayName) values (2, 'New')");
 
-            Assert.Contains("Timeline 2 \"Apps\": updates, timestamp 11\n" +
+            var output = Host.Execute("updates 2026-12-10");
+            Assert.Contains("Timeline 2 \"Tags\": updates, timestamp 11\n  deleted: activities [], groups [], group lists [], folders []\n", output);
+            Assert.Contains("Timeline 3 \"Apps\": updates, timestamp 11\n" +
                             "  2026-12-10 09:00 - 2026-12-10 10:30 \"report-final.docx\" group \"MS Word\", active, data \"draft\"\n" +
                             "  group \"MS Word\"\n" +
                             "  folder \"New\"\n" +
-                            "  deleted: activities [2], groups [], group lists [], folders []\n", Host.Execute("updates 2026-12-10"));
-            Assert.Contains("Timeline 2 \"Apps\": updates, timestamp 11\n  deleted: activities [], groups [], group lists [], folders []\n", Host.Execute("updates 2026-12-10"));
+                            "  deleted: activities [2], groups [], group lists [], folders []\n", output);
+            Assert.Contains("Timeline 3 \"Apps\": updates, timestamp 11\n  deleted: activities [], groups [], group lists [], folders []\n", Host.Execute("updates 2026-12-10"));
+        }
+
+        [Fact]
+        public void UpdatesOfTwoDatabaseFilesReachTheirOwnTimelinesWithTheirOwnTimestamps()
+        {
+            var first = NewOtherDatabase();
+            AddAppsTimeline();
+            var second = NewOtherDatabase("Second.db");
+            second.Execute("update Activity set AdditionalData = 'moved' where ActivityId = 3");
+            Assert.Contains("Added timeline 3 CyveTor/Applications \"Apps\"", Host.Execute("add CyveTor/CyveTorDatabase Path=" + _otherPath + " Timelines[1].IsChecked=true"));
+            Host.Execute("day 2026-12-10");
+
+            first.Execute("update Activity set DisplayName = 'first.docx' where ActivityId = 1");
+            second.Execute("update Activity set DisplayName = 'second.docx' where ActivityId = 1");
+            var output = Host.Execute("updates 2026-12-10");
+            Assert.Contains("Timeline 2 \"Apps\": updates, timestamp 8\n  2026-12-10 09:00 - 2026-12-10 10:30 \"first.docx\"", output);
+            Assert.Contains("Timeline 3 \"Apps\": updates, timestamp 9\n  2026-12-10 09:00 - 2026-12-10 10:30 \"second.docx\"", output);
         }
 
         [Fact]

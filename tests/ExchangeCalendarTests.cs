@@ -49,6 +49,8 @@ namespace Backend.Tests
                             "  2026-12-10 23:00 - 2026-12-11 00:00 \"Late\" group \"Exchange\", active, data \"Late\"\n", Host.Execute("day 2026-12-10"));
             Assert.Contains("Source CyveTor/ExchangeCalendar: 1 activities\n  2026-12-11 00:00 - 2026-12-11 01:00 \"Late\"", Host.Execute("search 2026-12-11 2026-12-11"));
             Assert.Contains("Source CyveTor/ExchangeCalendar: 2 activities\n  2026-12-10 09:00 - 2026-12-10 11:00 \"Review", Host.Execute("search 2026-12-01 2026-12-31"));
+            Assert.Contains("Source CyveTor/ExchangeCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 11:00 \"Review", Host.Execute("search 2026-12-01 2026-12-31 room"));
+            Assert.Contains("Source CyveTor/ExchangeCalendar: 0 activities\n", Host.Execute("search 2026-12-01 2026-12-31 zzz data"));
         }
 
         [Fact]

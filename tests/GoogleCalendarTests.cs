@@ -59,6 +59,9 @@ namespace Backend.Tests
             Assert.Equal(new DateTime(2026, 12, 11, 1, 0, 0), found[1].EndTime);
             Assert.Equal(0x3366cc, found[0].Group.Color);
             Assert.Equal("work@example.com", found[0].Group.SourceId);
+            Assert.Contains("Source CyveTor/GoogleCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 10:00 \"Review (Room 1)\"", Host.Execute("search 2026-12-01 2026-12-31 review"));
+            Assert.Contains("Source CyveTor/GoogleCalendar: 0 activities\n", Host.Execute("search 2026-12-01 2026-12-31 quarterly"));
+            Assert.Contains("Source CyveTor/GoogleCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 10:00 \"Review (Room 1)\"", Host.Execute("search 2026-12-01 2026-12-31 quarterly data"));
 
             output = Host.Execute("edit 2 CalendarList[1].IsChecked=true");
             Assert.Contains("CalendarList[0]: Id=work@example.com; Name=Work; IsChecked=True\nCalendarList[1]: Id=home@example.com; Name=Home; IsChecked=False\n", output);

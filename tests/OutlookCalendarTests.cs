@@ -46,6 +46,8 @@ namespace Backend.Tests
             output = Host.Execute("search 2026-12-01 2026-12-31");
             Assert.Contains("Source CyveTor/OutlookCalendar: 3 activities\n", output);
             Assert.Contains("  2026-12-01 00:00 - 2027-01-01 00:00 \"Trip\" group \"Calendar\", inactive\n", output);
+            Assert.Contains("Source CyveTor/OutlookCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 09:15 \"Standup (Room 2)\"", Host.Execute("search 2026-12-01 2026-12-31 standup"));
+            Assert.Contains("Source CyveTor/OutlookCalendar: 0 activities\n", Host.Execute("search 2026-12-01 2026-12-31 zzz"));
 
             Host.Database.Execute("update Timeline set TextData = replace(TextData, '<Color>9085116</Color>', '<Color>255</Color>') where TimelineId = 2");
             output = Host.Execute("edit 2 OutlookCalendars[1].IsChecked=true");

@@ -6,6 +6,8 @@ using Oblatix.CyveTor.Plugins.Activities;
 using Oblatix.CyveTor.Plugins.Timelines;
 using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Client.Plugins;
+using Oblatix.CyveTor.Shared.CyveTorGrammar;
+using Oblatix.CyveTor.Shared.CyveTorGrammar.QueryEvaluation;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -16,15 +18,17 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly GoogleCalendarImporter _googleCalendarImporter;
+        private readonly MTGrammarWrapper _queryParser;
         #region Constructor
 
         /// <summary>
         /// Initializes a new instance of the <see cref="GoogleCalendarActivityFetcher"/> class.
         /// </summary>
-        public GoogleCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter)
+        public GoogleCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter, MTGrammarWrapper queryParser)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _googleCalendarImporter = googleCalendarImporter;
+            _queryParser = queryParser;
         }
 
         #endregion
@@ -40,8 +44,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// <param name="matchAdditionalData">Bool that shows if the additional data has to match with the query too</param>
         public IEnumerable<Activity> Enumerate(Timeline[] timelines, int startDate, int endDate, string query, bool matchAdditionalData)
         {
+            var queryMatcher = string.IsNullOrEmpty(query) ? null : new QueryToActivityMatcher(_queryParser, query);
             return timelines.SelectMany(c =>  _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)c).TimelineKey, () => _timelineEntityFactory.Create<Oblatix.CyveTor.Plugins.Groups.Group>(c), () => _timelineEntityFactory.Create<Activity>(c),
-                ((GoogleCalendarTimeline)c).CalendarsToShow, DateTimeHelper.AsStartDateTime(startDate), DateTimeHelper.AsStartDateTime(endDate + 1)));
+                ((GoogleCalendarTimeline)c).CalendarsToShow, DateTimeHelper.AsStartDateTime(startDate), DateTimeHelper.AsStartDateTime(endDate + 1)))
+                .Where(activity => queryMatcher == null || queryMatcher.IsSatisfiedBy(activity, matchAdditionalData));
         }
         #endregion
     }

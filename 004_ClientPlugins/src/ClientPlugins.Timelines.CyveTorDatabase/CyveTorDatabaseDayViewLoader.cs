@@ -114,10 +114,10 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
 
                             var deletedEntitiesQuery = new DeletedEntityQuery().WithTimelineIds(timelineIds).WithDeletedAfterTimestamp(minTimestamp);
                             var deletedEntities = _databaseReader.GetDeletedEntities(connection, deletedEntitiesQuery);
-                            var deletedActivityIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Activity));
-                            var deletedGroupIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Group));
-                            var deletedGroupListIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.GroupList));
-                            var deletedFolderIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Folder));
+                            var deletedActivityIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Activity), databaseTimelines);
+                            var deletedGroupIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Group), databaseTimelines);
+                            var deletedGroupListIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.GroupList), databaseTimelines);
+                            var deletedFolderIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Folder), databaseTimelines);
 
                             var foldersQuery = new FolderQuery().WithTimelineIds(timelineIds).WithUpdatedAfterTimestamp(minTimestamp);
                             var updatedFolders = GroupEntitiesByTimeline(_databaseReader.GetFolders(connection, foldersQuery, databaseTimelines));
@@ -136,15 +136,15 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
                             connection.Close();
 
                             onGetUpdatesComplete(
-                                timelinesWithTimestamps.ToDictionary(t => t.Key, t => new DayViewUpdateResult(
-                                        updatedActivities.ContainsKey(t.Key.TimelineId) ? updatedActivities[t.Key.TimelineId] : new Activity[0],
-                                        deletedActivityIds.ContainsKey(t.Key.TimelineId) ? deletedActivityIds[t.Key.TimelineId] : new string[0],
-                                        updatedGroups.ContainsKey(t.Key.TimelineId) ? updatedGroups[t.Key.TimelineId] : new Group[0],
-                                        deletedGroupIds.ContainsKey(t.Key.TimelineId) ? deletedGroupIds[t.Key.TimelineId] : new string[0],
-                                        updatedGroupLists.ContainsKey(t.Key.TimelineId) ? updatedGroupLists[t.Key.TimelineId] : new GroupList[0],
-                                        deletedGroupListIds.ContainsKey(t.Key.TimelineId) ? deletedGroupListIds[t.Key.TimelineId] : new string[0],
-                                        updatedFolders.ContainsKey(t.Key.TimelineId) ? updatedFolders[t.Key.TimelineId] : new Folder[0],
-                                        deletedFolderIds.ContainsKey(t.Key.TimelineId) ? deletedFolderIds[t.Key.TimelineId] : new string[0],
+                                databaseTimelines.Values.ToDictionary(t => t, t => new DayViewUpdateResult(
+                                        updatedActivities.ContainsKey(t.TimelineId) ? updatedActivities[t.TimelineId] : new Activity[0],
+                                        deletedActivityIds.ContainsKey(t.TimelineId) ? deletedActivityIds[t.TimelineId] : new string[0],
+                                        updatedGroups.ContainsKey(t.TimelineId) ? updatedGroups[t.TimelineId] : new Group[0],
+                                        deletedGroupIds.ContainsKey(t.TimelineId) ? deletedGroupIds[t.TimelineId] : new string[0],
+                                        updatedGroupLists.ContainsKey(t.TimelineId) ? updatedGroupLists[t.TimelineId] : new GroupList[0],
+                                        deletedGroupListIds.ContainsKey(t.TimelineId) ? deletedGroupListIds[t.TimelineId] : new string[0],
+                                        updatedFolders.ContainsKey(t.TimelineId) ? updatedFolders[t.TimelineId] : new Folder[0],
+                                        deletedFolderIds.ContainsKey(t.TimelineId) ? deletedFolderIds[t.TimelineId] : new string[0],
                                         currentTimestamp)
                                     ),
                                 null);
@@ -152,7 +152,7 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
                     }
                     catch (Exception e)
                     {
-                        onGetUpdatesComplete(timelinesWithTimestamps.ToDictionary(t => t.Key, t => (DayViewUpdateResult)null), e);
+                        onGetUpdatesComplete(databaseTimelines.Values.ToDictionary(t => t, t => (DayViewUpdateResult)null), e);
                     }
                 });
             }
@@ -166,10 +166,10 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
                 .ToDictionary(g => g.Key, g => g.Select(t => Tuple.Create(t.Timeline, t.Info.TimelineId)).ToArray());
         }
 
-        private static Dictionary<int, string[]> GroupDeletedEntitesByTimeline(IEnumerable<DeletedEntity> deletedEntities)
+        private static Dictionary<int, string[]> GroupDeletedEntitesByTimeline(IEnumerable<DeletedEntity> deletedEntities, Dictionary<int, Timeline> timelinesByDatabaseId)
         {
             return deletedEntities
-                .GroupBy(da => da.TimelineId)
+                .GroupBy(da => timelinesByDatabaseId[da.TimelineId].TimelineId)
                 .ToDictionary(g => g.Key, g => g.Select(de => de.EntityId.ToString()).ToArray());
         }
 

@@ -9,6 +9,8 @@ using Oblatix.CyveTor.Plugins.Activities;
 using Oblatix.CyveTor.Plugins.Groups;
 using Oblatix.CyveTor.Plugins.Timelines;
 using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.CyveTorGrammar;
+using Oblatix.CyveTor.Shared.CyveTorGrammar.QueryEvaluation;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -16,15 +18,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly IPasswordEncryptor _iPasswordEncryptor;
+        private readonly MTGrammarWrapper _queryParser;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor iPasswordEncryptor)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor iPasswordEncryptor, MTGrammarWrapper queryParser)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _iPasswordEncryptor = iPasswordEncryptor;
+            _queryParser = queryParser;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline[] timelines, int startDate, int endDate, string query, bool matchAdditionalData)
         {
+            var queryMatcher = string.IsNullOrEmpty(query) ? null : new QueryToActivityMatcher(_queryParser, query);
             foreach (var timeline in timelines)
             {
                 var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
@@ -33,7 +38,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var acitivities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ToDateTime(startDate), ToDateTime(endDate + 1), _iPasswordEncryptor.Decrypt);
                 foreach (var activity in acitivities)
                 {
-                    yield return activity;
+                    if (queryMatcher == null || queryMatcher.IsSatisfiedBy(activity, matchAdditionalData))
+                        yield return activity;
                 }
             }
         }
