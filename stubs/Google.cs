@@ -130,16 +130,27 @@ namespace Google.Apis.Calendar.v3
             /// <summary>Whether a recurring event comes as its single occurrences.</summary>
             public bool? SingleEvents { get; set; }
 
-            /// <summary>The calendar's events in the range; Not Found for a calendar that the account doesn't have.</summary>
+            /// <summary>The page to give, as the previous page's NextPageToken named it; none for the first.</summary>
+            public string PageToken { get; set; }
+
+            /// <summary>A page of the calendar's events in the range (at most 250, Google's default page size) with the token of
+            /// the next page when more follow; Not Found for a calendar that the account doesn't have.</summary>
             public async Task<Events> ExecuteAsync()
             {
+                const int pageSize = 250;
                 var calendar = (await _service.ReadCalendarsAsync()).FirstOrDefault(c => c.Id == _calendarId);
                 if (calendar == null)
                 {
                     throw new GoogleApiException("calendar", "Not Found: no calendar " + _calendarId) { HttpStatusCode = HttpStatusCode.NotFound };
                 }
                 var events = (calendar.Events ?? new List<Event>()).SelectMany(e => SingleEvents == true && e.Recurrence != null ? Occurrences(e) : new[] { e });
-                return new Events { Items = events.Where(e => Time(e.End) > (TimeMin ?? DateTime.MinValue) && Time(e.Start) < (TimeMax ?? DateTime.MaxValue)).ToList() };
+                var inRange = events.Where(e => Time(e.End) > (TimeMin ?? DateTime.MinValue) && Time(e.Start) < (TimeMax ?? DateTime.MaxValue)).ToList();
+                var first = PageToken == null ? 0 : int.Parse(PageToken, CultureInfo.InvariantCulture);
+                return new Events
+                {
+                    Items = inRange.Skip(first).Take(pageSize).ToList(),
+                    NextPageToken = first + pageSize < inRange.Count ? (first + pageSize).ToString(CultureInfo.InvariantCulture) : null
+                };
             }
 
             private static DateTime Time(EventDateTime time)
@@ -209,6 +220,9 @@ namespace Google.Apis.Calendar.v3.Data
     public class Events
     {
         public IList<Event> Items { get; set; }
+
+        /// <summary>The token that asks for the next page; none on the last page.</summary>
+        public string NextPageToken { get; set; }
     }
 
     public class Event

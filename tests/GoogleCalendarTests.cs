@@ -15,7 +15,8 @@ namespace Backend.Tests
             "{\"id\": \"e3\", \"summary\": \"Trip\", \"start\": {\"date\": \"2026-12-09\"}, \"end\": {\"date\": \"2026-12-10\"}}," +
             "{\"id\": \"e4\", \"summary\": \"Late\", \"start\": {\"dateTime\": \"" + Utc(23) + "\"}, \"end\": {\"dateTime\": \"" + Utc(1, 11) + "\"}}," +
             Event("e5", "Standup", 8, 9, "\"recurrence\": [\"RRULE:FREQ=WEEKLY;COUNT=2\"], ").Replace("-10T", "-03T").TrimEnd(',') + "]}," +
-            "{\"id\": \"home@example.com\", \"summary\": \"Home\", \"backgroundColor\": \"#ff0000\", \"events\": [" + Event("h1", "Dentist", 15, 16, "").TrimEnd(',') + "]}]}";
+            "{\"id\": \"home@example.com\", \"summary\": \"Home\", \"backgroundColor\": \"#ff0000\", \"events\": [" + Event("h1", "Dentist", 15, 16, "") +
+            Event("h2", "Gym", 18, 19, "\"recurrence\": [\"RRULE:FREQ=DAILY;COUNT=260\"], ").TrimEnd(',') + "]}]}";
 
         private static string Event(string id, string summary, int startHour, int endHour, string more)
         {
@@ -54,9 +55,10 @@ namespace Backend.Tests
             var timeline = Host.Timelines.GetAll().Single(t => t.TimelineId == 2);
             var day = new DateTime(2026, 12, 10).AsStartDate();
             var found = Host.SourceTypes.ActivityFetchers["CyveTor/GoogleCalendar"].Enumerate(new[] { timeline }, day - 7, day + 1, null, false).ToList();
-            Assert.Equal(new[] { "Review (Room 1)", "Late", "Standup", "Standup" }, found.Select(a => a.DisplayName));
-            Assert.Equal(new DateTime(2026, 12, 3, 8, 0, 0), found[2].StartTime);
-            Assert.Equal(new DateTime(2026, 12, 11, 1, 0, 0), found[1].EndTime);
+            Assert.Equal(new[] { "Review (Room 1)", "Holiday", "Trip", "Late", "Standup", "Standup" }, found.Select(a => a.DisplayName));
+            Assert.Equal(new[] { new DateTime(2026, 12, 10), new DateTime(2026, 12, 11) }, new[] { found[1].StartTime, found[1].EndTime });
+            Assert.Equal(new DateTime(2026, 12, 3, 8, 0, 0), found[4].StartTime);
+            Assert.Equal(new DateTime(2026, 12, 11, 1, 0, 0), found[3].EndTime);
             Assert.Equal(0x3366cc, found[0].Group.Color);
             Assert.Equal("work@example.com", found[0].Group.SourceId);
             Assert.Contains("Source CyveTor/GoogleCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 10:00 \"Review (Room 1)\"", Host.Execute("search 2026-12-01 2026-12-31 review"));
@@ -67,6 +69,7 @@ namespace Backend.Tests
             Assert.Contains("CalendarList[0]: Id=work@example.com; Name=Work; IsChecked=True\nCalendarList[1]: Id=home@example.com; Name=Home; IsChecked=False\n", output);
             Assert.Contains("<CalendarsToShow><string>work@example.com</string><string>home@example.com</string></CalendarsToShow>", output);
             Assert.Contains("  2026-12-10 15:00 - 2026-12-10 16:00 \"Dentist\" group \"Home\", active\n", Host.Execute("day 2026-12-10"));
+            Assert.Contains("Source CyveTor/GoogleCalendar: 260 activities\n", Host.Execute("search 2026-12-01 2027-12-31 gym"));
         }
 
         [Fact]
@@ -80,6 +83,9 @@ namespace Backend.Tests
 
             Directory.Delete(Path.Combine(DataFolder, "Plugins", "ClientPlugins.Timelines.GoogleCalendar"), true);
             Assert.Contains("Timeline 2 \"Label/GoogleCalendar\": error: Not signed in to Google: add the timeline again\n", Host.Execute("day 2026-12-10"));
+            var output = Host.Execute("edit 2");
+            Assert.Contains("Error=Not signed in to Google: add the timeline again\n", output);
+            Assert.EndsWith("No timeline kept\nConnectionStatusVisible=True\nError=Message/GoogleCalendarSelectMinOneCalendar\nConnectionSuccessful=False\n", output);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Backend.Tests
                 Host.Execute("search 2026-12-11 2026-12-11"));
             output = Host.Execute("search 2026-12-01 2026-12-31");
             Assert.Contains("Source CyveTor/OutlookCalendar: 3 activities\n", output);
-            Assert.Contains("  2026-12-01 00:00 - 2027-01-01 00:00 \"Trip\" group \"Calendar\", inactive\n", output);
+            Assert.Contains("  2026-12-10 00:00 - 2026-12-11 00:00 \"Trip\" group \"Calendar\", inactive\n", output);
             Assert.Contains("Source CyveTor/OutlookCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 09:15 \"Standup (Room 2)\"", Host.Execute("search 2026-12-01 2026-12-31 standup"));
             Assert.Contains("Source CyveTor/OutlookCalendar: 0 activities\n", Host.Execute("search 2026-12-01 2026-12-31 zzz"));
 

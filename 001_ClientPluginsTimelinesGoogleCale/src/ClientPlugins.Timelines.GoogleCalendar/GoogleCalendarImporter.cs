@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 calendarGroup.Color = cg.Color;
                 calendarGroup.SourceId = cg.Id;
 
-                var calendarActivities = cg.CalendarEvents.Where(e => e.IsAllDay == false || (DateTimeHelper.FromUnshiftedDateTime(e.StartTime) <= DateTimeHelper.AsStartDate(from) && DateTimeHelper.FromUnshiftedDateTime(e.EndTime) >= DateTimeHelper.AsStartDate(to))).Select(e =>
+                var calendarActivities = cg.CalendarEvents.Where(e => e.IsAllDay == false || (DateTimeHelper.FromUnshiftedDateTime(e.StartTime) < DateTimeHelper.AsStartDate(to) && DateTimeHelper.FromUnshiftedDateTime(e.EndTime) > DateTimeHelper.AsStartDate(from))).Select(e =>
                 {
                     var activity = createActivity();
                     activity.SourceId = e.Id;
@@ -38,8 +38,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
                     if (e.IsAllDay)
                     {
-                        activity.StartTime = from;
-                        activity.EndTime = to;
+                        activity.StartTime = from > e.StartTime ? from : e.StartTime;
+                        activity.EndTime = to < e.EndTime ? to : e.EndTime;
                         if (activity is ICanSetIsActive)
                         {
                             ((ICanSetIsActive)(activity)).SetIsActive(false);

@@ -8,6 +8,7 @@ using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Calendar.v3;
+using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 
@@ -54,7 +55,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             }
         }
 
-        /// <summary>A group for each of the account's calendars that the ids name, with its events in the range, recurring ones as single events.</summary>
+        /// <summary>A group for each of the account's calendars that the ids name, with its events in the range, page by page, recurring ones as single events.</summary>
         public async Task<CalendarGroup[]> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
         {
             using (var service = await CreateServiceAsync(timelineKey))
@@ -66,13 +67,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     request.TimeMin = from;
                     request.TimeMax = to;
                     request.SingleEvents = true;
-                    var events = await request.ExecuteAsync();
+                    var events = new List<Event>();
+                    do
+                    {
+                        var page = await request.ExecuteAsync();
+                        events.AddRange(page.Items);
+                        request.PageToken = page.NextPageToken;
+                    }
+                    while (request.PageToken != null);
                     groups.Add(new CalendarGroup
                     {
                         Id = calendar.Id,
                         Title = calendar.Summary,
                         Color = Convert.ToInt32(calendar.BackgroundColor.TrimStart('#'), 16),
-                        CalendarEvents = events.Items.Select(CalendarEvent.FromGoogleEvent).ToArray()
+                        CalendarEvents = events.Select(CalendarEvent.FromGoogleEvent).ToArray()
                     });
                 }
                 return groups.ToArray();

@@ -47,8 +47,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					activity.Group = group;
 					if (item.AllDayEvent)
 					{
-						activity.StartTime = from;
-						activity.EndTime = to;
+						activity.StartTime = from > item.Start ? from : item.Start;
+						activity.EndTime = to < item.End ? to : item.End;
 						if (activity is ICanSetIsActive)
 							((ICanSetIsActive)activity).SetIsActive(false);
 					}

@@ -139,7 +139,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					? State.EditedTimeline.DisplayName
 					: Translation.Current["Label/GoogleCalendar"];
 
-				await LoadCalendarListAsync();
+				try
+				{
+					await LoadCalendarListAsync();
+				}
+				catch (Exception e)
+				{
+					Error = e;
+				}
 			}
 
 			AuthorizeCommand.CanExecute = canAuthorize;
@@ -149,6 +156,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			try
 			{
+				Error = null;
 				IsRefreshing = true;
 				ShowCancelButton = true;
 				calendarListCancellationToken = new CancellationTokenSource();
@@ -240,7 +248,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			timeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
 			var checkedCalendarsList =
-				CalendarList
+				(CalendarList ?? new GoogleCalendarListItem[0])
 					.Where(i => i.IsChecked)
 					.ToArray();
 
