@@ -12,6 +12,8 @@ namespace Oblatix.CyveTor.Client.Exchange365WebService
     [ServiceContract]
     public interface ExchangeServicePortType
     {
+        [OperationContract]
+        FindItemResponseType FindItem(FindItemType findItem);
     }
 
     public class ExchangeServicePortTypeClient : ClientBase<ExchangeServicePortType>

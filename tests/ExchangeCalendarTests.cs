@@ -13,6 +13,8 @@ namespace Backend.Tests
                 "<CalendarItem><ItemId Id=\"2\" /><Subject>Holiday</Subject><IsAllDayEvent>true</IsAllDayEvent>" +
                 "<Start>" + Utc(0) + "</Start><End>" + Utc(0, 11) + "</End></CalendarItem>" +
                 "<CalendarItem><ItemId Id=\"3\" /><Subject>Late</Subject><Start>" + Utc(23) + "</Start><End>" + Utc(1, 11) + "</End></CalendarItem>" +
+                "<CalendarItem><ItemId Id=\"4\" /><Subject>Trip</Subject><IsAllDayEvent>true</IsAllDayEvent>" +
+                "<Start>" + Utc(0, 14) + "</Start><End>" + Utc(0, 16) + "</End></CalendarItem>" +
                 "</Mailbox>");
         }
 
@@ -48,7 +50,9 @@ namespace Backend.Tests
                             "  2026-12-10 09:00 - 2026-12-10 11:00 \"Review (Room 1) [Work, Team]\" group \"Exchange\", active, data \"Review\"\n" +
                             "  2026-12-10 23:00 - 2026-12-11 00:00 \"Late\" group \"Exchange\", active, data \"Late\"\n", Host.Execute("day 2026-12-10"));
             Assert.Contains("Source CyveTor/ExchangeCalendar: 1 activities\n  2026-12-11 00:00 - 2026-12-11 01:00 \"Late\"", Host.Execute("search 2026-12-11 2026-12-11"));
-            Assert.Contains("Source CyveTor/ExchangeCalendar: 2 activities\n  2026-12-10 09:00 - 2026-12-10 11:00 \"Review", Host.Execute("search 2026-12-01 2026-12-31"));
+            Assert.Contains("Source CyveTor/ExchangeCalendar: 4 activities\n  2026-12-10 00:00 - 2026-12-11 00:00 \"Holiday\" group \"Exchange\", inactive, data \"Holiday\"\n" +
+                            "  2026-12-10 09:00 - 2026-12-10 11:00 \"Review", Host.Execute("search 2026-12-01 2026-12-31"));
+            Assert.Contains("Source CyveTor/ExchangeCalendar: 1 activities\n  2026-12-15 00:00 - 2026-12-16 00:00 \"Trip\" group \"Exchange\", inactive", Host.Execute("search 2026-12-15 2026-12-20"));
             Assert.Contains("Source CyveTor/ExchangeCalendar: 1 activities\n  2026-12-10 09:00 - 2026-12-10 11:00 \"Review", Host.Execute("search 2026-12-01 2026-12-31 room"));
             Assert.Contains("Source CyveTor/ExchangeCalendar: 0 activities\n", Host.Execute("search 2026-12-01 2026-12-31 zzz data"));
         }

@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var activities = new List<Activity>();
             foreach (var item in calendarItems)
             {
-                if (item.IsAllDayEvent && DateTimeHelper.GetShiftedTime(from) != item.Start.ToLocalTime())
+                if (item.IsAllDayEvent && (item.Start.ToLocalTime() >= DateTimeHelper.GetShiftedTime(to) || item.End.ToLocalTime() <= DateTimeHelper.GetShiftedTime(from)))
                     continue;
 
                 var activity = getNewActivity();
@@ -36,8 +36,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 activity.Group = group;
                 if (item.IsAllDayEvent)
                 {
-                    activity.StartTime = from;
-                    activity.EndTime = to;
+                    activity.StartTime = from > item.Start.ToLocalTime() ? @from : item.Start.ToLocalTime();
+                    activity.EndTime = to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
                     if (activity is ICanSetIsActive)
                         ((ICanSetIsActive)activity).SetIsActive(false);
                 }

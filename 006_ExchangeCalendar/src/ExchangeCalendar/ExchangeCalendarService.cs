@@ -32,7 +32,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                MaxEntriesReturnedSpecified = true
                            };
 
-            return GetCalendarItemsFromExchange(client, view);
+            try
+            {
+                var items = GetCalendarItemsFromExchange(client, view);
+                client.Close();
+                return items;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetCalendarItemsFromExchange(ExchangeServicePortTypeClient client, CalendarViewType calendarView)

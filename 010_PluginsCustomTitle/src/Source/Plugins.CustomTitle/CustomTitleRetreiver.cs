@@ -145,6 +145,11 @@ namespace Plugins.CustomTitle
 
         public void Dispose()
         {
+            // Stopped outside our lock: a change event being handled holds the watcher's lock and waits for ours
+            var fileChangeWatcher = _fileChangeWatcher;
+            if (fileChangeWatcher != null)
+                fileChangeWatcher.Stop();
+
             lock (_syncRoot)
             {
                 DisposeFileChangeWatcher();
