@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.Linq;
+using System.Threading;
 using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Common.ActivityTimelines.Activities;
 using Oblatix.CyveTor.Common.ActivityTimelines.Activities.ActivityTable;
@@ -79,7 +80,7 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
 			_documentCommands = documentCommands;
 			_documentEntityTranslator = documentEntityTranslator;
 			_connectionPool = connectionPool;
-			_currentDatabaseVersion = new Lazy<int>(GetCurrentDatabaseVersion);
+			_currentDatabaseVersion = new Lazy<int>(GetCurrentDatabaseVersion, LazyThreadSafetyMode.PublicationOnly);
 		}
 
 		public Activity[] GetActivities(SqlCeConnection connection, ActivityQuery query, Dictionary<int, Timeline> timelines, Dictionary<int, Folder> folders, Dictionary<int, Group> groups, Dictionary<int, GroupList> groupLists)
@@ -256,7 +257,7 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
 			catch (Exception e)
 			{
 				ApplicationLog.WriteError(e);
-				return 0;
+				throw;
 			}
 			finally
 			{

@@ -35,8 +35,11 @@ namespace ClientPlugins.Timelines.WebSource
 					Credentials = username == null ? CredentialCache.DefaultCredentials : new NetworkCredential(username, password)
 				};
 
-				var response = await new HttpClient(httpClientHandler).GetAsync(url).ConfigureAwait(false);
-				return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+				using (var httpClient = new HttpClient(httpClientHandler))
+				using (var response = await httpClient.GetAsync(url).ConfigureAwait(false))
+				{
+					return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+				}
 			}
 			catch (Exception e)
 			{
