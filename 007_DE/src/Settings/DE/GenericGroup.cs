@@ -16,7 +16,7 @@ namespace CommonPlugins.Core
         {
             timelineTypeRegistry.RegisterTimeline(
                 new TimelineType(pluginContext.Spec, "CyveTor/Generic/Group", () => translator.GetTranslation(TranslationKeyActivities))
-                    .WithIsDragDropSource(false)
+                    .WithActivityCanHaveMultipleGroups(false)
                     .WithIsDragDropSource(true)
                 );
 

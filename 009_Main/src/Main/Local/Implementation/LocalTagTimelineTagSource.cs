@@ -75,6 +75,12 @@ namespace Oblatix.CyveTor.Common.TagSources.LocalTagTimeline
         {
             lock (_syncRoot)
             {
+                if (_refreshTask != null)
+                {
+                    // The running refresh may have read the timestamp already: refresh again after it.
+                    return _refreshTask.ContinueWith(t => RefreshAsync(instanceId)).Unwrap();
+                }
+
                 return _refreshTask ?? (_refreshTask = Task.Factory.StartNew(
                     () =>
                     {
