@@ -81,7 +81,7 @@ namespace Oblatix.CyveTor.Common.TagSources.LocalTagTimeline
                     return _refreshTask.ContinueWith(t => RefreshAsync(instanceId)).Unwrap();
                 }
 
-                return _refreshTask ?? (_refreshTask = Task.Factory.StartNew(
+                return (_refreshTask = Task.Factory.StartNew(
                     () =>
                     {
                         try
