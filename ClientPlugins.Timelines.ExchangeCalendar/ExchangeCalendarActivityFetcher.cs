@@ -17,13 +17,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public class ExchangeCalendarActivityFetcher : IActivityFetcher
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
-        private readonly IPasswordEncryptor _iPasswordEncryptor;
+        private readonly IPasswordEncryptor _passwordEncryptor;
         private readonly MTGrammarWrapper _queryParser;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor iPasswordEncryptor, MTGrammarWrapper queryParser)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor passwordEncryptor, MTGrammarWrapper queryParser)
         {
             _timelineEntityFactory = timelineEntityFactory;
-            _iPasswordEncryptor = iPasswordEncryptor;
+            _passwordEncryptor = passwordEncryptor;
             _queryParser = queryParser;
         }
 
@@ -35,8 +35,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
 
                 var exchangeCalendar = exchangeCalendarTimeline.ExchangeCalendar;
-                var acitivities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ToDateTime(startDate), ToDateTime(endDate + 1), _iPasswordEncryptor.Decrypt);
-                foreach (var activity in acitivities)
+                var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ToDateTime(startDate), ToDateTime(endDate + 1), _passwordEncryptor.Decrypt);
+                foreach (var activity in activities)
                 {
                     if (queryMatcher == null || queryMatcher.IsSatisfiedBy(activity, matchAdditionalData))
                         yield return activity;

@@ -17,12 +17,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	public class ExchangeCalendarDayViewLoader : IDayViewLoader
 	{
         private readonly ITimelineEntityFactory _timelineEntityFactory;
-        private readonly IPasswordEncryptor _iPasswordEncryptor;
+        private readonly IPasswordEncryptor _passwordEncryptor;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor iPasswordEncryptor)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, IPasswordEncryptor passwordEncryptor)
         {
             _timelineEntityFactory = timelineEntityFactory;
-            _iPasswordEncryptor = iPasswordEncryptor;
+            _passwordEncryptor = passwordEncryptor;
         }
 
 		public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 							var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
 						    var exchangeCalendar = exchangeCalendarTimeline.ExchangeCalendar;
 
-				            var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, _iPasswordEncryptor.Decrypt);
+				            var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, _passwordEncryptor.Decrypt);
 
 							onLoadComplete(new[] { timeline }.ToDictionary(t => t, t => new DayViewLoadResult(new Dictionary<Timeline, Activity[]> { { timeline, activities } })), null);
 					    }

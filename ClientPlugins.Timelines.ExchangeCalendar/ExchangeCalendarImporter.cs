@@ -36,14 +36,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 activity.Group = group;
                 if (item.IsAllDayEvent)
                 {
-                    activity.StartTime = from > item.Start.ToLocalTime() ? @from : item.Start.ToLocalTime();
+                    activity.StartTime = from > item.Start.ToLocalTime() ? from : item.Start.ToLocalTime();
                     activity.EndTime = to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
                     if (activity is ICanSetIsActive)
                         ((ICanSetIsActive)activity).SetIsActive(false);
                 }
                 else
                 {
-                    activity.StartTime = from > item.Start.ToLocalTime() ? @from : item.Start.ToLocalTime();
+                    activity.StartTime = from > item.Start.ToLocalTime() ? from : item.Start.ToLocalTime();
                     activity.EndTime = to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
                 }
 

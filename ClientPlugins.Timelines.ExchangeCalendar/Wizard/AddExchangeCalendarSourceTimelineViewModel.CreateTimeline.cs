@@ -19,11 +19,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     Name = displayName,
                     Username = Username,
-                    EncryptedPassword = _iPasswordEncryptor.Encrypt(Password),
+                    EncryptedPassword = _passwordEncryptor.Encrypt(Password),
                     Color = GetGroupColor()
                 };
 
-                ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().AddDays(1).Date, _iPasswordEncryptor.Decrypt);
+                ExchangeCalendarImporter.GetEvents(exchangeCalendar, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().AddDays(1).Date, _passwordEncryptor.Decrypt);
 
                 timeline.ExchangeCalendar = exchangeCalendar;
                 timeline.DisplayName = displayName;

@@ -12,7 +12,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
     public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
     {
-        private readonly IPasswordEncryptor _iPasswordEncryptor;
+        private readonly IPasswordEncryptor _passwordEncryptor;
         private readonly ITimelineFactory _timelineFactory;
         private readonly ITimelineEntityFactory _timelineEntityFactory;
 
@@ -131,9 +131,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        public AddExchangeCalendarSourceTimelineViewModel(IPasswordEncryptor iPasswordEncryptor, ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory)
+        public AddExchangeCalendarSourceTimelineViewModel(IPasswordEncryptor passwordEncryptor, ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory)
         {
-            _iPasswordEncryptor = iPasswordEncryptor;
+            _passwordEncryptor = passwordEncryptor;
             _timelineFactory = timelineFactory;
             _timelineEntityFactory = timelineEntityFactory;
 
@@ -154,7 +154,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["CyveTor.Plugin.ExchangeCalendar.Name"] : State.EditedTimeline.DisplayName;
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
                 Username = ((ExchangeCalendarTimeline)State.EditedTimeline).ExchangeCalendar.Username;
-                Password = _iPasswordEncryptor.Decrypt(((ExchangeCalendarTimeline)State.EditedTimeline).ExchangeCalendar.EncryptedPassword);
+                Password = _passwordEncryptor.Decrypt(((ExchangeCalendarTimeline)State.EditedTimeline).ExchangeCalendar.EncryptedPassword);
             }
         }
 
