@@ -243,7 +243,7 @@ namespace ClientPlugins.Timelines.WebSource.Wizard
 			else timeline = State.EditedTimeline;
 
 			timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["CyveTor.Plugin.CustomWebSource.Name"];
-			timeline.SourceAddress = _addressSerializer.Serialize(CreateSourceAddressFtromForm());
+			timeline.SourceAddress = _addressSerializer.Serialize(CreateSourceAddressFromForm());
 			timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
 
 			if (State.EditedTimeline == null)
@@ -254,7 +254,7 @@ namespace ClientPlugins.Timelines.WebSource.Wizard
 			return true;
 		}
 
-		private WebSourceTimelineSourceAddress CreateSourceAddressFtromForm()
+		private WebSourceTimelineSourceAddress CreateSourceAddressFromForm()
 		{
 			return new WebSourceTimelineSourceAddress
 			{
@@ -268,7 +268,7 @@ namespace ClientPlugins.Timelines.WebSource.Wizard
 		{
 			try
 			{
-				HttpHelper.GetTimelineAsync(CreateSourceAddressFtromForm(), DateTime.Today, DateTime.Today.AddDays(1)).Wait();
+				HttpHelper.GetTimelineAsync(CreateSourceAddressFromForm(), DateTime.Today, DateTime.Today.AddDays(1)).Wait();
 				return true;
 			}
 			catch (Exception e)
