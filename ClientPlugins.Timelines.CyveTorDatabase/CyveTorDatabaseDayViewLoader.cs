@@ -114,10 +114,10 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
 
                             var deletedEntitiesQuery = new DeletedEntityQuery().WithTimelineIds(timelineIds).WithDeletedAfterTimestamp(minTimestamp);
                             var deletedEntities = _databaseReader.GetDeletedEntities(connection, deletedEntitiesQuery);
-                            var deletedActivityIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Activity), databaseTimelines);
-                            var deletedGroupIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Group), databaseTimelines);
-                            var deletedGroupListIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.GroupList), databaseTimelines);
-                            var deletedFolderIds = GroupDeletedEntitesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Folder), databaseTimelines);
+                            var deletedActivityIds = GroupDeletedEntitiesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Activity), databaseTimelines);
+                            var deletedGroupIds = GroupDeletedEntitiesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Group), databaseTimelines);
+                            var deletedGroupListIds = GroupDeletedEntitiesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.GroupList), databaseTimelines);
+                            var deletedFolderIds = GroupDeletedEntitiesByTimeline(deletedEntities.Where(de => de.EntityType == DeletedEntityType.Folder), databaseTimelines);
 
                             var foldersQuery = new FolderQuery().WithTimelineIds(timelineIds).WithUpdatedAfterTimestamp(minTimestamp);
                             var updatedFolders = GroupEntitiesByTimeline(_databaseReader.GetFolders(connection, foldersQuery, databaseTimelines));
@@ -166,7 +166,7 @@ namespace ClientPlugins.Timelines.CyveTorDatabase
                 .ToDictionary(g => g.Key, g => g.Select(t => Tuple.Create(t.Timeline, t.Info.TimelineId)).ToArray());
         }
 
-        private static Dictionary<int, string[]> GroupDeletedEntitesByTimeline(IEnumerable<DeletedEntity> deletedEntities, Dictionary<int, Timeline> timelinesByDatabaseId)
+        private static Dictionary<int, string[]> GroupDeletedEntitiesByTimeline(IEnumerable<DeletedEntity> deletedEntities, Dictionary<int, Timeline> timelinesByDatabaseId)
         {
             return deletedEntities
                 .GroupBy(da => timelinesByDatabaseId[da.TimelineId].TimelineId)
