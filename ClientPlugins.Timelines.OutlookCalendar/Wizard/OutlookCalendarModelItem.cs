@@ -42,7 +42,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
 		}
 
-		public event PropertyChangedEventHandler PropertyChanged = (param0, param1) => { };
+		public event PropertyChangedEventHandler PropertyChanged = (sender, e) => { };
 		
 	}
 }
