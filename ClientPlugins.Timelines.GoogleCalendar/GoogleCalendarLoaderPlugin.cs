@@ -16,7 +16,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar {
     using System.Globalization;
     
     
-    [PluginAttribute()]
+    [Plugin]
     public class GoogleCalendarLoaderPlugin {
         
         public const string SourceTypeName = "CyveTor/GoogleCalendar";
@@ -33,11 +33,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar {
             
             TimelineType timelineType = new TimelineType(pluginContext.Spec, AssemblyMetadata.StringTable.ReadString(1), () => translator.GetTranslation(AssemblyMetadata.StringTable.ReadString(716))).WithAllowMultipleInstances(true);
             timelineTypeRegistry.RegisterTimeline(timelineType);
-            timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(AssemblyMetadata.StringTable.ReadString(1), () => new GoogleCalendarTimeline(timelineType, AssemblyMetadata.StringTable.ReadString(1), AssemblyMetadata.StringTable.ReadString(669), timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
+            timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(AssemblyMetadata.StringTable.ReadString(1), () => new GoogleCalendarTimeline(timelineType, AssemblyMetadata.StringTable.ReadString(1), AssemblyMetadata.StringTable.ReadString(669), timeline => timeline.TimelineType.GetDefaultDisplayName()));
             timelineTypeRegistry.RegisterTimelineEntityFactory<GenericSingleGroupActivity>(AssemblyMetadata.StringTable.ReadString(1), () => new GenericSingleGroupActivity());
             
             sourceTypeRegistry.RegisterDayViewLoader(AssemblyMetadata.StringTable.ReadString(1), dayViewLoader);
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(AssemblyMetadata.StringTable.ReadString(1), new System.Func<WizardModel<TimelineEditorWizardState>>(serviceLocator.GetInstance<AddGoogleCalendarTimelineViewModel>));
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(AssemblyMetadata.StringTable.ReadString(1), serviceLocator.GetInstance<AddGoogleCalendarTimelineViewModel>);
             SourceType sourceType = new SourceType(AssemblyMetadata.StringTable.ReadString(1), () => translator.GetTranslation(AssemblyMetadata.StringTable.ReadString(716)), 5).WithHelpTopic(WebTopicId.HelpAddGoogleTimeline).WithIcon32Path(AssemblyMetadata.StringTable.ReadString(50));
             sourceTypeRegistry.RegisterSourceType(sourceType.WithGetDescription(() => translator.GetTranslation(AssemblyMetadata.StringTable.ReadString(1117))));
             sourceTypeRegistry.RegisterActivityFetcher(AssemblyMetadata.StringTable.ReadString(1), objectBuilder.Build<GoogleCalendarActivityFetcher>());

@@ -15,15 +15,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
         }
 
-        private TextDataSerializer<GoogleCalendarTextData> _textDataSerializerLazy
+        private TextDataSerializer<GoogleCalendarTextData> TextDataSerializer
         {
             get { return _textDataSerializer ?? (_textDataSerializer = new TextDataSerializer<GoogleCalendarTextData>()); }
         }
 
         public override string TextData
         {
-            get { return _textDataSerializerLazy.TextData; }
-            set { _textDataSerializerLazy.TextData = value; }
+            get { return TextDataSerializer.TextData; }
+            set { TextDataSerializer.TextData = value; }
         }
 
         /// <summary>
@@ -31,20 +31,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         public Int32 GroupColor
         {
-            get { return _textDataSerializerLazy.Data.GroupColor; }
-            set { _textDataSerializerLazy.SetValue(() => _textDataSerializerLazy.Data.GroupColor == value, () => _textDataSerializerLazy.Data.GroupColor = value); }
+            get { return TextDataSerializer.Data.GroupColor; }
+            set { TextDataSerializer.SetValue(() => TextDataSerializer.Data.GroupColor == value, () => TextDataSerializer.Data.GroupColor = value); }
         }
 
         public String[] CalendarsToShow
         {
-            get { return _textDataSerializerLazy.Data.CalendarsToShow; }
-            set { _textDataSerializerLazy.SetValue(() => _textDataSerializerLazy.Data.CalendarsToShow == value, () => _textDataSerializerLazy.Data.CalendarsToShow = value); }
+            get { return TextDataSerializer.Data.CalendarsToShow; }
+            set { TextDataSerializer.SetValue(() => TextDataSerializer.Data.CalendarsToShow == value, () => TextDataSerializer.Data.CalendarsToShow = value); }
         }
 
         public String TimelineKey
         {
-            get { return _textDataSerializerLazy.Data.TimelineKey; }
-            set { _textDataSerializerLazy.SetValue(() => _textDataSerializerLazy.Data.TimelineKey == value, () => _textDataSerializerLazy.Data.TimelineKey = value); }
+            get { return TextDataSerializer.Data.TimelineKey; }
+            set { TextDataSerializer.SetValue(() => TextDataSerializer.Data.TimelineKey == value, () => TextDataSerializer.Data.TimelineKey = value); }
         }
     }
 }

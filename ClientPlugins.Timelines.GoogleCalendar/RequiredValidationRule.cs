@@ -1,5 +1,3 @@
-using A = ClientPlugins.Timelines.GoogleCalendar.Properties;
-
 using System.Windows;
 using System.Windows.Controls;
 
@@ -20,7 +18,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             if (str.Length <= 0)
             {
-                result = new ValidationResult(false, A.Resources.Timeline_GoogleCalendar_SettingsDialog_CalendarsToShow);
+                result = new ValidationResult(false, Properties.Resources.Timeline_GoogleCalendar_SettingsDialog_CalendarsToShow);
             }
 
             return result;
